@@ -1,0 +1,816 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+using System.IO;
+
+using PunkMan.Shared;
+
+namespace PunkMan.Editor
+{
+	public class MainForm : System.Windows.Forms.Form
+	{
+		private System.Windows.Forms.MainMenu mainMenu;
+		private System.Windows.Forms.MenuItem menuItem1;
+		private System.Windows.Forms.MenuItem menuItem2;
+		private System.Windows.Forms.MenuItem menuItem3;
+		private System.Windows.Forms.MenuItem menuItem4;
+		private System.Windows.Forms.MenuItem menuItem5;
+		private System.Windows.Forms.MenuItem menuItem6;
+		private System.Windows.Forms.MenuItem menuItem7;
+		private System.Windows.Forms.MenuItem menuItem8;
+		private System.Windows.Forms.ImageList toolBarImageList;
+		private System.Windows.Forms.ToolBar toolBar;
+		private System.Windows.Forms.GroupBox entityGroupBox;
+		private System.Windows.Forms.ListView textureView;
+		private System.Windows.Forms.ImageList textureList;
+		private System.Windows.Forms.OpenFileDialog openFileDialog;
+		private System.Windows.Forms.SaveFileDialog saveFileDialog;
+		private System.Windows.Forms.ToolBarButton tbbTextureMode;
+		private System.Windows.Forms.ToolBarButton tbbEntityMode;
+		private System.Windows.Forms.Panel mapArea;
+		private System.Windows.Forms.PictureBox mapBox;
+		private System.Windows.Forms.Panel toolPanel;
+		private System.Windows.Forms.ListBox entityList;
+		private System.Windows.Forms.ToolBarButton tbbWalkable;
+		private System.Windows.Forms.ToolBarButton tbbSeparator1;
+		private System.ComponentModel.IContainer components;
+		private System.Windows.Forms.MenuItem menuItem9;
+		private System.Windows.Forms.MenuItem menuItem10;
+		private System.Windows.Forms.MenuItem menuItem11;
+
+		private enum EditorMode { Texture, Entity };
+		
+		private NewForm newFileDialog;
+		private EditorMode editorMode;
+		
+		private MapCell.EntityType selectedEntity = MapCell.EntityType.None;
+		private bool settingWalkable = false;
+		private bool visSpace = true;
+		private bool visEntities = true;
+
+		private Bitmap[] smallTextureList;
+
+		private Map map = new Map(10, 10);
+		private Bitmap mapBitmap = null;
+		private string fileName = "";
+		private bool modified = false;
+		private int textureNo = 0;
+		private readonly int gridWidth = 32;
+		private readonly int gridHeight = 32;
+
+		public MainForm()
+		{
+			InitializeComponent();
+
+			newFileDialog = new NewForm();
+
+			// Matches the 10 by 10 map created at field initialization.
+			Size s = new Size(10 * gridWidth, 10 * gridHeight);
+			mapBox.Size = s;
+		}
+
+		/// <summary>
+		/// Clean up any resources being used.
+		/// </summary>
+		protected override void Dispose( bool disposing )
+		{
+			if( disposing )
+			{
+				if(components != null)
+				{
+					components.Dispose();
+				}
+			}
+			base.Dispose( disposing );
+		}
+
+		#region Windows Form Designer generated code
+		/// <summary>
+		/// Required method for Designer support - do not modify
+		/// the contents of this method with the code editor.
+		/// </summary>
+		private void InitializeComponent()
+		{
+			this.components = new System.ComponentModel.Container();
+			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(MainForm));
+			this.mainMenu = new System.Windows.Forms.MainMenu();
+			this.menuItem1 = new System.Windows.Forms.MenuItem();
+			this.menuItem2 = new System.Windows.Forms.MenuItem();
+			this.menuItem4 = new System.Windows.Forms.MenuItem();
+			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.menuItem5 = new System.Windows.Forms.MenuItem();
+			this.menuItem6 = new System.Windows.Forms.MenuItem();
+			this.menuItem7 = new System.Windows.Forms.MenuItem();
+			this.menuItem8 = new System.Windows.Forms.MenuItem();
+			this.toolBar = new System.Windows.Forms.ToolBar();
+			this.tbbTextureMode = new System.Windows.Forms.ToolBarButton();
+			this.tbbEntityMode = new System.Windows.Forms.ToolBarButton();
+			this.tbbSeparator1 = new System.Windows.Forms.ToolBarButton();
+			this.tbbWalkable = new System.Windows.Forms.ToolBarButton();
+			this.toolBarImageList = new System.Windows.Forms.ImageList(this.components);
+			this.toolPanel = new System.Windows.Forms.Panel();
+			this.textureView = new System.Windows.Forms.ListView();
+			this.textureList = new System.Windows.Forms.ImageList(this.components);
+			this.entityGroupBox = new System.Windows.Forms.GroupBox();
+			this.entityList = new System.Windows.Forms.ListBox();
+			this.openFileDialog = new System.Windows.Forms.OpenFileDialog();
+			this.saveFileDialog = new System.Windows.Forms.SaveFileDialog();
+			this.mapArea = new System.Windows.Forms.Panel();
+			this.mapBox = new System.Windows.Forms.PictureBox();
+			this.menuItem9 = new System.Windows.Forms.MenuItem();
+			this.menuItem10 = new System.Windows.Forms.MenuItem();
+			this.menuItem11 = new System.Windows.Forms.MenuItem();
+			this.toolPanel.SuspendLayout();
+			this.entityGroupBox.SuspendLayout();
+			this.mapArea.SuspendLayout();
+			this.SuspendLayout();
+			// 
+			// mainMenu
+			// 
+			this.mainMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					 this.menuItem1,
+																					 this.menuItem9});
+			// 
+			// menuItem1
+			// 
+			this.menuItem1.Index = 0;
+			this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.menuItem2,
+																					  this.menuItem4,
+																					  this.menuItem3,
+																					  this.menuItem5,
+																					  this.menuItem6,
+																					  this.menuItem7,
+																					  this.menuItem8});
+			this.menuItem1.Text = "&File";
+			// 
+			// menuItem2
+			// 
+			this.menuItem2.Index = 0;
+			this.menuItem2.Shortcut = System.Windows.Forms.Shortcut.CtrlN;
+			this.menuItem2.Text = "&New...";
+			this.menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
+			// 
+			// menuItem4
+			// 
+			this.menuItem4.Index = 1;
+			this.menuItem4.Shortcut = System.Windows.Forms.Shortcut.CtrlO;
+			this.menuItem4.Text = "&Open...";
+			this.menuItem4.Click += new System.EventHandler(this.menuItem4_Click);
+			// 
+			// menuItem3
+			// 
+			this.menuItem3.Index = 2;
+			this.menuItem3.Text = "-";
+			// 
+			// menuItem5
+			// 
+			this.menuItem5.Index = 3;
+			this.menuItem5.Shortcut = System.Windows.Forms.Shortcut.CtrlS;
+			this.menuItem5.Text = "&Save";
+			this.menuItem5.Click += new System.EventHandler(this.menuItem5_Click);
+			// 
+			// menuItem6
+			// 
+			this.menuItem6.Index = 4;
+			this.menuItem6.Shortcut = System.Windows.Forms.Shortcut.CtrlShiftS;
+			this.menuItem6.Text = "Save &as...";
+			this.menuItem6.Click += new System.EventHandler(this.menuItem6_Click);
+			// 
+			// menuItem7
+			// 
+			this.menuItem7.Index = 5;
+			this.menuItem7.Text = "-";
+			// 
+			// menuItem8
+			// 
+			this.menuItem8.Index = 6;
+			this.menuItem8.Shortcut = System.Windows.Forms.Shortcut.CtrlQ;
+			this.menuItem8.Text = "E&xit";
+			this.menuItem8.Click += new System.EventHandler(this.menuItem8_Click);
+			// 
+			// toolBar
+			// 
+			this.toolBar.Appearance = System.Windows.Forms.ToolBarAppearance.Flat;
+			this.toolBar.Buttons.AddRange(new System.Windows.Forms.ToolBarButton[] {
+                                                                                       this.tbbTextureMode,
+                                                                                       this.tbbEntityMode,
+                                                                                       this.tbbSeparator1,
+                                                                                       this.tbbWalkable});
+			this.toolBar.Dock = System.Windows.Forms.DockStyle.Bottom;
+			this.toolBar.DropDownArrows = true;
+			this.toolBar.ImageList = this.toolBarImageList;
+			this.toolBar.Location = new System.Drawing.Point(0, 399);
+			this.toolBar.Name = "toolBar";
+			this.toolBar.ShowToolTips = true;
+			this.toolBar.Size = new System.Drawing.Size(592, 42);
+			this.toolBar.TabIndex = 0;
+			this.toolBar.ButtonClick += new System.Windows.Forms.ToolBarButtonClickEventHandler(this.toolBar_ButtonClick);
+			// 
+			// tbbTextureMode
+			// 
+			this.tbbTextureMode.ImageIndex = 0;
+			this.tbbTextureMode.Pushed = true;
+			this.tbbTextureMode.Style = System.Windows.Forms.ToolBarButtonStyle.ToggleButton;
+			this.tbbTextureMode.Text = "Texture mode";
+			this.tbbTextureMode.ToolTipText = "Push this button to switch to set entities for map cells.";
+			// 
+			// tbbEntityMode
+			// 
+			this.tbbEntityMode.ImageIndex = 1;
+			this.tbbEntityMode.Style = System.Windows.Forms.ToolBarButtonStyle.ToggleButton;
+			this.tbbEntityMode.Text = "Entity mode";
+			this.tbbEntityMode.ToolTipText = "Push this button to set textures for map cells.";
+			// 
+			// tbbSeparator1
+			// 
+			this.tbbSeparator1.Style = System.Windows.Forms.ToolBarButtonStyle.Separator;
+			// 
+			// tbbWalkable
+			// 
+			this.tbbWalkable.ImageIndex = 2;
+			this.tbbWalkable.Style = System.Windows.Forms.ToolBarButtonStyle.ToggleButton;
+			this.tbbWalkable.Text = "Walkable";
+			// 
+			// toolBarImageList
+			// 
+			this.toolBarImageList.ImageSize = new System.Drawing.Size(16, 16);
+			this.toolBarImageList.ImageStream = ((System.Windows.Forms.ImageListStreamer)(resources.GetObject("toolBarImageList.ImageStream")));
+			this.toolBarImageList.TransparentColor = System.Drawing.Color.Transparent;
+			// 
+			// toolPanel
+			// 
+			this.toolPanel.BackColor = System.Drawing.SystemColors.Control;
+			this.toolPanel.Controls.Add(this.textureView);
+			this.toolPanel.Controls.Add(this.entityGroupBox);
+			this.toolPanel.Dock = System.Windows.Forms.DockStyle.Right;
+			this.toolPanel.Location = new System.Drawing.Point(412, 0);
+			this.toolPanel.Name = "toolPanel";
+			this.toolPanel.Size = new System.Drawing.Size(180, 399);
+			this.toolPanel.TabIndex = 1;
+			// 
+			// textureView
+			// 
+			this.textureView.BackColor = System.Drawing.SystemColors.ControlDark;
+			this.textureView.Dock = System.Windows.Forms.DockStyle.Fill;
+			this.textureView.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.None;
+			this.textureView.HideSelection = false;
+			this.textureView.LargeImageList = this.textureList;
+			this.textureView.Location = new System.Drawing.Point(0, 0);
+			this.textureView.MultiSelect = false;
+			this.textureView.Name = "textureView";
+			this.textureView.Size = new System.Drawing.Size(180, 295);
+			this.textureView.TabIndex = 1;
+			this.textureView.SelectedIndexChanged += new System.EventHandler(this.textureView_SelectedIndexChanged);
+			// 
+			// textureList
+			// 
+			this.textureList.ImageSize = new System.Drawing.Size(128, 128);
+			this.textureList.TransparentColor = System.Drawing.Color.Transparent;
+			// 
+			// entityGroupBox
+			// 
+			this.entityGroupBox.Controls.Add(this.entityList);
+			this.entityGroupBox.Dock = System.Windows.Forms.DockStyle.Bottom;
+			this.entityGroupBox.Location = new System.Drawing.Point(0, 295);
+			this.entityGroupBox.Name = "entityGroupBox";
+			this.entityGroupBox.Size = new System.Drawing.Size(180, 104);
+			this.entityGroupBox.TabIndex = 0;
+			this.entityGroupBox.TabStop = false;
+			this.entityGroupBox.Text = "Entity";
+			// 
+			// entityList
+			// 
+			this.entityList.Dock = System.Windows.Forms.DockStyle.Fill;
+			this.entityList.Items.AddRange(new object[] {
+                                                            "[none]",
+                                                            "Player start",
+                                                            "Player end",
+                                                            "Monster",
+                                                            "Rum",
+                                                            "Absinth"});
+			this.entityList.Location = new System.Drawing.Point(3, 16);
+			this.entityList.Name = "entityList";
+			this.entityList.Size = new System.Drawing.Size(174, 82);
+			this.entityList.TabIndex = 0;
+			this.entityList.SelectedIndexChanged += new System.EventHandler(this.entityList_SelectedIndexChanged);
+			// 
+			// openFileDialog
+			// 
+			this.openFileDialog.Filter = "PunkMan game XML map|*.xml|All files|*.*";
+			// 
+			// saveFileDialog
+			// 
+			this.saveFileDialog.Filter = "PunkMan game XML map|*.xml|All files|*.*";
+			// 
+			// mapArea
+			// 
+			this.mapArea.AutoScroll = true;
+			this.mapArea.BackColor = System.Drawing.SystemColors.ControlDark;
+			this.mapArea.Controls.Add(this.mapBox);
+			this.mapArea.Dock = System.Windows.Forms.DockStyle.Fill;
+			this.mapArea.Location = new System.Drawing.Point(0, 0);
+			this.mapArea.Name = "mapArea";
+			this.mapArea.Size = new System.Drawing.Size(412, 399);
+			this.mapArea.TabIndex = 2;
+			// 
+			// mapBox
+			// 
+			this.mapBox.BackColor = System.Drawing.SystemColors.ControlDark;
+			this.mapBox.Location = new System.Drawing.Point(0, 0);
+			this.mapBox.Name = "mapBox";
+			this.mapBox.Size = new System.Drawing.Size(456, 455);
+			this.mapBox.TabIndex = 4;
+			this.mapBox.TabStop = false;
+			this.mapBox.MouseDown += new System.Windows.Forms.MouseEventHandler(this.mapBox_MouseDown);
+			// 
+			// menuItem9
+			// 
+			this.menuItem9.Index = 1;
+			this.menuItem9.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+                                                                                      this.menuItem10,
+                                                                                      this.menuItem11});
+			this.menuItem9.Text = "&View";
+			// 
+			// menuItem10
+			// 
+			this.menuItem10.Checked = true;
+			this.menuItem10.Index = 0;
+			this.menuItem10.Text = "Show &walkable mark";
+			this.menuItem10.Click += new System.EventHandler(this.menuItem10_Click);
+			// 
+			// menuItem11
+			// 
+			this.menuItem11.Checked = true;
+			this.menuItem11.Index = 1;
+			this.menuItem11.Text = "Show &entities";
+			this.menuItem11.Click += new System.EventHandler(this.menuItem11_Click);
+			// 
+			// MainForm
+			// 
+			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
+			this.ClientSize = new System.Drawing.Size(592, 441);
+			this.Controls.Add(this.mapArea);
+			this.Controls.Add(this.toolPanel);
+			this.Controls.Add(this.toolBar);
+			this.Menu = this.mainMenu;
+			this.MinimumSize = new System.Drawing.Size(300, 300);
+			this.Name = "MainForm";
+			this.Text = "PunkMan X1 Editor";
+			this.Closing += new System.ComponentModel.CancelEventHandler(this.MainForm_Closing);
+			this.Load += new System.EventHandler(this.MainForm_Load);
+			this.toolPanel.ResumeLayout(false);
+			this.entityGroupBox.ResumeLayout(false);
+			this.mapArea.ResumeLayout(false);
+			this.ResumeLayout(false);
+		}
+		#endregion
+
+		/// <summary>
+		/// Windows Forms requires a single-threaded apartment on the UI thread.
+		/// </summary>
+		[STAThread]
+		public static void Main(string[] args) => Application.Run(new MainForm());
+
+		private void MainForm_Load(object sender, System.EventArgs e)
+		{
+			// Load textures to texture's list
+			try{
+				// Any failure while reading the texture list or images ends up here and closes the
+				// editor.
+				LoadTextures(GetDataFilePath("textures"));
+			}
+			catch {
+				MessageBox.Show(this, "It seems to not found directory with textures. This may be caused by using editor out of game directory structure. " + 
+					"Please, put the application exe file into right place (bin directory in game directory) and rerun it.");
+				Close();
+			}
+		}
+
+		/// <summary>
+		/// Tries ..\data, then ..\..\..\data. The last candidate is returned without checking that
+		/// it exists.
+		/// </summary>
+		private static string GetDataFilePath(string name)
+		{
+			string path = Application.StartupPath;
+			string path1 = path + @"\..\data";
+			string path2 = path + @"\..\..\..\data";
+			string path3 = path + @"\..\..\..\..\data";
+			if (Directory.Exists(path1))
+				return path1 + @"\" + name;
+			else if (Directory.Exists(path2))
+				return path2 + @"\" + name;
+			else
+				return path3 + @"\" + name;
+		}
+
+		private void LoadTextures(string path)
+		{
+			textureList.Images.Clear();
+
+			StreamReader textureListFile = new StreamReader(new FileStream(path + @"\texture.list", FileMode.Open));
+			int i = 0;
+
+			Size size = new Size(gridWidth, gridHeight);
+
+			while(textureListFile.Peek() > 0)
+			{
+				// Missing files are skipped without incrementing i, so ListView item numbers,
+				// ImageList indices and map texture indices stay aligned.
+				string tex = path + @"\" + textureListFile.ReadLine();
+				if(!File.Exists(tex))
+					continue;
+
+				Bitmap bmp = new Bitmap(tex, false);
+				textureList.Images.Add(bmp);
+
+				string no = i.ToString();
+				ListViewItem item = new ListViewItem(no, i);
+				textureView.Items.Add(item);
+				i++;
+			}
+
+			// Create small bitmaps of textures that are shown in map
+			smallTextureList = new Bitmap[textureList.Images.Count];
+			
+			// Textures are scaled once to the cell size so each cell redraw is a plain copy.
+			for(i = 0; i < textureList.Images.Count; i++)
+				smallTextureList[i] = new Bitmap(textureList.Images[i], gridWidth, gridHeight);
+			
+			// Create map bitmap
+			mapBitmap = new Bitmap(map.DataWidth * gridWidth, map.DataHeight * gridHeight);
+			mapBox.Image = mapBitmap;
+
+			// Draw it
+			RedrawMapBitmap();
+			mapBox.Invalidate();
+		}
+
+		private void RedrawMapBitmap()
+		{
+			for(int x = 0; x < map.DataWidth; x++)
+			{
+				for(int y = 0; y < map.DataHeight; y++)
+					RedrawMapBitmap(x, y);
+			}
+		}
+
+		private void entityList_SelectedIndexChanged(object sender, System.EventArgs e)
+		{
+			// The order must match the items of entityList, because the selected row index is used
+			// directly as the array index.
+			MapCell.EntityType [] entityTypes = {
+				MapCell.EntityType.None, 
+				MapCell.EntityType.PlayerStart,
+				MapCell.EntityType.PlayerEnd,
+				MapCell.EntityType.Monster,
+				MapCell.EntityType.Rum,
+				MapCell.EntityType.Absinth};
+
+			selectedEntity = entityTypes[entityList.SelectedIndex];
+		}
+
+		private void toolBar_ButtonClick(System.Object sender, System.Windows.Forms.ToolBarButtonClickEventArgs e)
+		{
+			// The two mode buttons unpush each other so they act like a pair of radio buttons.
+			if(e.Button == tbbTextureMode)
+			{
+				tbbEntityMode.Pushed = false;
+				editorMode = EditorMode.Texture;
+			}
+			else if(e.Button == tbbEntityMode)
+			{
+				tbbTextureMode.Pushed = false;
+				editorMode = EditorMode.Entity;
+			}
+			else if(e.Button == tbbWalkable)
+				settingWalkable = tbbWalkable.Pushed; 
+		}
+
+		private void textureView_SelectedIndexChanged(object sender, System.EventArgs e)
+		{
+			if(textureView.SelectedIndices.Count == 0)
+				return;
+
+			textureNo = textureView.SelectedIndices[0];
+		}
+
+		/// <summary>
+		/// Clicks outside the map grid are ignored. Integer division maps a pixel to its cell: with
+		/// 32-pixel cells, dx = 70 gives column 2.
+		/// </summary>
+		private void mapBox_MouseDown(object sender, System.Windows.Forms.MouseEventArgs e)
+		{
+			modified = true;
+
+			var pos = mapArea.AutoScrollPosition;
+			
+			int dx = e.X - mapBox.Location.X + pos.X;
+			int dy = e.Y - mapBox.Location.Y + pos.Y;
+
+			int x = (dx) / gridWidth;
+			int y = (dy) / gridHeight;
+
+			if(x >= map.DataWidth || y >= map.DataHeight || x < 0 || y < 0)
+				return;
+
+			Point point = Map.EmptyPoint;
+
+			switch(editorMode)
+			{
+				case EditorMode.Entity:
+
+					// If we set start or end point, then we must clear current start or end point in map
+					if(selectedEntity == MapCell.EntityType.PlayerStart)
+					{
+						point = map.FindStartPoint();
+						if(point != Map.EmptyPoint)
+							map.Data[point.X, point.Y].Entity = MapCell.EntityType.None;
+					}
+
+					else if(selectedEntity == MapCell.EntityType.PlayerEnd)
+					{
+						point = map.FindEndPoint();
+						if(point != Map.EmptyPoint)
+							map.Data[point.X, point.Y].Entity = MapCell.EntityType.None;
+					}
+					
+					map.Data[x, y].Entity = selectedEntity;
+					
+					RedrawMapBitmap(x, y);
+					if(point != Map.EmptyPoint)
+						RedrawMapBitmap(point.X, point.Y);
+
+					mapBox.Invalidate();
+					break;
+
+				case EditorMode.Texture:
+
+					// Painting a texture also overwrites the cell's walkable flag with the current
+					// Walkable toggle state.
+					map.Data[x, y].Index = textureNo;
+					map.Data[x, y].Walkable = settingWalkable;
+
+					RedrawMapBitmap(x, y);
+					mapBox.Invalidate();
+
+					break;
+			}
+		}
+
+		private void RedrawMapBitmap(int x, int y)
+		{
+			Font font = new Font(System.Drawing.FontFamily.GenericMonospace, 14);
+			
+			int dx = x * gridWidth;
+			int dy = y * gridHeight;
+			
+			Graphics graphics = Graphics.FromImage(mapBitmap);
+			
+			// The cell's texture index must be below the number of loaded textures.
+			graphics.DrawImage(smallTextureList[map.Data[x, y].Index], dx, dy);
+			// Each cell draws only its own right and bottom border on its last pixel column and
+			// row. Cell (2,1) starts at (64,32) and gets lines at x = 95 and y = 63.
+			graphics.DrawLine(Pens.Black, dx + gridWidth - 1, dy, dx + gridWidth - 1, dy + gridHeight - 1);
+			graphics.DrawLine(Pens.Black, dx, dy + gridHeight - 1, dx + gridWidth, dy + gridHeight - 1); 
+
+			// draw walkable mark
+			if(visSpace && map.Data[x, y].Walkable)
+			{
+				graphics.DrawLine(Pens.OrangeRed, dx, dy, dx + gridWidth , dy + gridHeight);
+				graphics.DrawLine(Pens.OrangeRed, dx + gridWidth, dy, dx, dy + gridHeight);
+			}
+
+			// draw entity
+			if(visEntities && map.Data[x, y].Entity != MapCell.EntityType.None)
+			{
+				switch(map.Data[x, y].Entity)
+				{
+					case MapCell.EntityType.PlayerStart:
+						graphics.DrawString("St", font, Brushes.Pink, dx, dy);
+						break;
+					case MapCell.EntityType.PlayerEnd:
+						graphics.DrawString("Ed", font, Brushes.Pink, dx, dy);
+						break;
+					case MapCell.EntityType.Monster:
+						graphics.DrawString("Mt", font, Brushes.Pink, dx, dy);
+						break;
+					case MapCell.EntityType.Rum:
+						graphics.DrawString("R", font, Brushes.Pink, dx, dy);
+						break;
+					case MapCell.EntityType.Absinth:
+						graphics.DrawString("A", font, Brushes.Red, dx, dy);
+						break;
+				}
+
+				
+			}
+
+			graphics.Dispose();
+		}
+
+		/// <summary>
+		/// Checks run in a fixed order and only the first failure is reported. err is empty when
+		/// the map is valid.
+		/// </summary>
+		private bool ValidateMap(out string err)
+		{
+			err = "";
+
+			// check start point
+			Point sPoint = map.FindStartPoint();
+			if(sPoint == Map.EmptyPoint)
+			{
+				err = "There is no start point in map.";
+				return false;
+			}
+			else if(!map.Data[sPoint.X, sPoint.Y].Walkable)
+			{
+				err = "The start point is not walkable.";
+				return false;
+			}
+
+			// check end point
+			sPoint = map.FindEndPoint();
+			if(sPoint == Map.EmptyPoint)
+			{
+				err = "There is no end point in map.";
+				return false;
+			}
+			else if(!map.Data[sPoint.X, sPoint.Y].Walkable)
+			{
+				err = "The end point is not walkable.";
+				return false;
+			}
+
+			// check entities are not in not walkable places
+			for(int x = 0; x < map.DataWidth; x++)
+			{
+				for(int y = 0; y < map.DataHeight; y++)
+					if(map.Data[x, y].Entity != MapCell.EntityType.None && !map.Data[x, y].Walkable)
+					{
+						err = "At position (" + x.ToString() + "," + y.ToString() + ") is entity but this position is not walkable.";
+						return false;
+					}
+			}
+					
+
+			return true;
+		}
+
+		private void NewMap()
+		{
+			if(newFileDialog.ShowDialog() != DialogResult.OK)
+				return;
+
+			map = new Map(newFileDialog.MapWidth, newFileDialog.MapHeight);
+			fileName = "";
+			modified = false;
+		}
+
+		private void LoadMap()
+		{
+			if(openFileDialog.ShowDialog() != DialogResult.OK)
+				return;
+
+			fileName = openFileDialog.FileName;
+
+			try
+			{
+				// Only Map.FormatException is handled here. Other exceptions propagate to the
+				// caller.
+				map.LoadXML(fileName);
+			}
+			catch(Map.FormatException e)
+			{
+				MessageBox.Show(this, e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				return;
+			}
+
+			modified = false;
+		}
+
+		/// <summary>
+		/// Returns false when validation fails or the save dialog is cancelled, so callers can
+		/// abort what they were about to do.
+		/// </summary>
+		private bool SaveMap()
+		{
+			string err;
+			if(!ValidateMap(out err))
+			{
+				err += " File was not saved. Please fix it.";
+				MessageBox.Show(this, err);
+				return false;
+			}
+
+			// A map that has never been saved has no file name, so the user is asked for one.
+			if(fileName.CompareTo("") == 0)
+			{
+				if(saveFileDialog.ShowDialog() == DialogResult.OK)
+					fileName = saveFileDialog.FileName;
+				else
+					return false;
+			}
+
+			map.SaveXML(fileName);
+			modified = false;
+
+			return true;
+		}
+
+		private bool SaveAsMap()
+		{
+			string err;
+			if(!ValidateMap(out err))
+			{
+				err += " File was not saved. Please fix it.";
+				MessageBox.Show(this, err);
+				return false;
+			}
+
+			if(saveFileDialog.ShowDialog() == DialogResult.OK)
+				fileName = saveFileDialog.FileName;
+			else
+				return false;
+
+			map.SaveXML(fileName);
+			modified = false;
+
+			return true;
+		}
+
+		private void menuItem2_Click(object sender, System.EventArgs e)
+		{
+			// Answering No discards the changes. A failed or cancelled save stops the new map from
+			// being created.
+			if(modified && (MessageBox.Show(this, "Map was modified without saving. Do you want save changes?", "Question", 
+				MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes))
+						if(!SaveMap()) return;
+
+			NewMap();
+			RedrawMapBitmap();
+
+			mapBox.Invalidate();
+		}
+
+		private void menuItem4_Click(object sender, System.EventArgs e)
+		{
+			// Answering No discards the changes. A failed or cancelled save stops the open.
+			if(modified && (MessageBox.Show(this, "Map was modified without saving. Do you want save changes?", "Question", 
+				MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes))
+						if(!SaveMap()) return;
+
+			LoadMap();
+			RedrawMapBitmap();
+
+			mapBox.Invalidate();
+		}
+
+		private void menuItem5_Click(object sender, System.EventArgs e) => SaveMap();
+		private void menuItem6_Click(object sender, System.EventArgs e) => SaveAsMap();
+		private void menuItem8_Click(object sender, System.EventArgs e) => Close();
+
+		private void MainForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+		{
+			if(modified)
+			{
+				// Answering No falls through and lets the form close without saving.
+				switch(MessageBox.Show(this, "Your map was modified but not saved. Would you save it before exit?", 
+					"Question", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question))
+				{
+					case DialogResult.Cancel:
+						e.Cancel = true;
+						return;
+
+					case DialogResult.Yes:
+						// A failed or cancelled save keeps the form open.
+						if(!SaveMap()) e.Cancel = true;
+						return;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Visibility flags are baked into the bitmap, so the whole map is redrawn after toggling.
+		/// </summary>
+		private void menuItem10_Click(object sender, System.EventArgs e)
+		{
+			menuItem10.Checked = !menuItem10.Checked;
+			visSpace = menuItem10.Checked;
+
+			RedrawMapBitmap();
+			mapBox.Invalidate();
+		}
+
+		private void menuItem11_Click(object sender, System.EventArgs e)
+		{
+			menuItem11.Checked = !menuItem11.Checked;
+			visEntities = menuItem11.Checked;
+
+			RedrawMapBitmap();
+			mapBox.Invalidate();
+		}
+	}
+}
