@@ -451,10 +451,7 @@ namespace PunkMan.Shared
 			return new Point(-1, -1);
 		}
 
-		/// <summary>
-		/// Unlike FindStartPoint, a missing end yields (0, 0), indistinguishable from a real end at
-		/// the origin.
-		/// </summary>
+		// Returns point of end cell. (-1, -1) on error, as FindStartPoint.
 		public Point FindEndPoint()
 		{
 			for(int x = 0; x < dataWidth; x++)
@@ -462,7 +459,7 @@ namespace PunkMan.Shared
 					if(data[x, y].Entity == MapCell.EntityType.End)
 						return new Point(x, y);
 
-			return Point.Empty;
+			return EmptyPoint;
 		}
 
 		#region Rendering
@@ -478,6 +475,38 @@ namespace PunkMan.Shared
 			dev.SetStreamSource(0, vertexBuffer, 0);
 			dev.VertexFormat = CustomVertex.PositionNormalTextured.Format;
 			dev.DrawPrimitives(PrimitiveType.TriangleStrip, partNo * 4, 2);
+		}
+
+		/// <summary>
+		/// Fills the 24 vertices that Render(partNo) draws, four a face as a triangle strip, faces
+		/// in BoxSide order: a 2x2x2 box centred on the origin with outward normals.
+		/// </summary>
+		private void OnCreateBuffer(object sender, EventArgs e)
+		{
+			VertexBuffer vb = (VertexBuffer)sender;
+			CustomVertex.PositionNormalTextured[] verts = (CustomVertex.PositionNormalTextured[])vb.Lock(0, 0);
+			// Each face: its outward normal, then the directions in which Tu and Tv grow.
+			Vector3[,] faces = {
+				{ new Vector3(0, -1, 0), new Vector3(1, 0, 0), new Vector3(0, 0, -1) },
+				{ new Vector3(0, 0, -1), new Vector3(1, 0, 0), new Vector3(0, -1, 0) },
+				{ new Vector3(1, 0, 0), new Vector3(0, 0, 1), new Vector3(0, -1, 0) },
+				{ new Vector3(0, 0, 1), new Vector3(-1, 0, 0), new Vector3(0, -1, 0) },
+				{ new Vector3(-1, 0, 0), new Vector3(0, 0, -1), new Vector3(0, -1, 0) },
+				{ new Vector3(0, 1, 0), new Vector3(1, 0, 0), new Vector3(0, 0, -1) }
+			};
+			for(int f = 0; f < 6; f++)
+				for(int i = 0; i < 4; i++)
+				{
+					// Strip order: texture corners (0,1), (1,1), (0,0), (1,0).
+					float tu = i % 2, tv = 1 - i / 2;
+					Vector3 n = faces[f, 0], u = faces[f, 1], v = faces[f, 2];
+					float a = 2 * tu - 1, b = 2 * tv - 1;
+					verts[f * 4 + i].Position = new Vector3(n.X + a * u.X + b * v.X, n.Y + a * u.Y + b * v.Y, n.Z + a * u.Z + b * v.Z);
+					verts[f * 4 + i].Normal = n;
+					verts[f * 4 + i].Tu = tu;
+					verts[f * 4 + i].Tv = tv;
+				}
+			vb.Unlock();
 		}
 
 		private enum BoxSide
@@ -663,7 +692,7 @@ namespace PunkMan.Shared
 		}
 
 		/// <summary>
-		/// Same value FindStartPoint returns when no start is found.
+		/// Same value FindStartPoint and FindEndPoint return when no start or end is found.
 		/// </summary>
 		public static readonly Point EmptyPoint = new Point(-1, -1);
 
