@@ -422,7 +422,8 @@ namespace PunkMan.Editor
 				if(!File.Exists(tex))
 					continue;
 
-				Bitmap bmp = new Bitmap(tex, false);
+				// GDI+ under Mono takes only the platform's separator.
+				Bitmap bmp = new Bitmap(tex.Replace('\\', Path.DirectorySeparatorChar), false);
 				textureList.Images.Add(bmp);
 
 				string no = i.ToString();
@@ -449,6 +450,13 @@ namespace PunkMan.Editor
 
 		private void RedrawMapBitmap()
 		{
+			// A new or opened map may have another size than the bitmap drawn so far.
+			if(mapBitmap.Width != map.DataWidth * gridWidth || mapBitmap.Height != map.DataHeight * gridHeight)
+			{
+				mapBitmap = new Bitmap(map.DataWidth * gridWidth, map.DataHeight * gridHeight);
+				mapBox.Image = mapBitmap;
+				mapBox.Size = mapBitmap.Size;
+			}
 			for(int x = 0; x < map.DataWidth; x++)
 			{
 				for(int y = 0; y < map.DataHeight; y++)
@@ -462,8 +470,8 @@ namespace PunkMan.Editor
 			// directly as the array index.
 			MapCell.EntityType [] entityTypes = {
 				MapCell.EntityType.None, 
-				MapCell.EntityType.PlayerStart,
-				MapCell.EntityType.PlayerEnd,
+				MapCell.EntityType.Start,
+				MapCell.EntityType.End,
 				MapCell.EntityType.Monster,
 				MapCell.EntityType.Rum,
 				MapCell.EntityType.Absinth};
@@ -522,14 +530,14 @@ namespace PunkMan.Editor
 				case EditorMode.Entity:
 
 					// If we set start or end point, then we must clear current start or end point in map
-					if(selectedEntity == MapCell.EntityType.PlayerStart)
+					if(selectedEntity == MapCell.EntityType.Start)
 					{
 						point = map.FindStartPoint();
 						if(point != Map.EmptyPoint)
 							map.Data[point.X, point.Y].Entity = MapCell.EntityType.None;
 					}
 
-					else if(selectedEntity == MapCell.EntityType.PlayerEnd)
+					else if(selectedEntity == MapCell.EntityType.End)
 					{
 						point = map.FindEndPoint();
 						if(point != Map.EmptyPoint)
@@ -587,10 +595,10 @@ namespace PunkMan.Editor
 			{
 				switch(map.Data[x, y].Entity)
 				{
-					case MapCell.EntityType.PlayerStart:
+					case MapCell.EntityType.Start:
 						graphics.DrawString("St", font, Brushes.Pink, dx, dy);
 						break;
-					case MapCell.EntityType.PlayerEnd:
+					case MapCell.EntityType.End:
 						graphics.DrawString("Ed", font, Brushes.Pink, dx, dy);
 						break;
 					case MapCell.EntityType.Monster:
