@@ -186,6 +186,36 @@ namespace PunkMan.Game {
 			lastTime = Game.Time();
 
 		}
+		/// <summary>
+		/// 隣のマスへの移動を開始します。Up は Y+1、Down は Y-1。移動中の一歩は最後まで進むので、
+		/// 一歩は必ずマスの中心で終わります。
+		/// </summary>
+		/// <param name="dir">移動方向。</param>
+		public void MoveTo(MoveDirection dir){
+			if(moving) return;
+			Point next = mapPosition;
+			switch(dir){
+				case MoveDirection.Up:
+					next.Y++;
+					direction = new Vector3(0, 0, 1);
+					break;
+				case MoveDirection.Down:
+					next.Y--;
+					direction = new Vector3(0, 0, -1);
+					break;
+				case MoveDirection.Left:
+					next.X--;
+					direction = new Vector3(-1, 0, 0);
+					break;
+				case MoveDirection.Right:
+					next.X++;
+					direction = new Vector3(1, 0, 0);
+					break;
+			}
+			moveDirection = dir;
+			nextMapPosition = next;
+			moving = true;
+		}
 		#endregion
 
 		/// <summary>

@@ -3,7 +3,6 @@ using System.Drawing;
 using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using PunkMan.Shared;
-using PunkMan.Game.SoundFX;
 
 namespace PunkMan.Game {
 	/// <summary>

@@ -79,6 +79,23 @@ namespace PunkMan.Game
         /// </summary>
         TexMgr texMgr;
 
+        public Game(bool fps)
+        {
+            this.fps = fps;
+            // Behind and above the player; farther off in delirium.
+            camDistanceNormal = new Vector3(0, 10, -8);
+            camDistanceDelirium = new Vector3(0, 16, -14);
+            camLastTime = -1;
+            // The HUD is laid out for 800x600.
+            ClientSize = new Size(800, 600);
+
+            sfx = new SoundFX(this, GetDataFilePath("sfx"),
+                new string[] { "rum.wav", "absinth.wav", "killed.wav", "killing.wav", "blinker.wav" });
+            jukebox = new Jukebox();
+            jukebox.PlaylistFromDirector(GetDataFilePath("music"));
+            jukebox.Play();
+        }
+
         /// <summary>
         /// Initializes the game
         /// </summary>
@@ -415,7 +432,8 @@ namespace PunkMan.Game
             hudTexx = TextureLoader.FromFile(display, GetDataFilePath("artwork\\hud.png"));
 
             //Load HUD template file
-            hudTemplate = new Bitmap(GetDataFilePath("artwork\\hud.png"));
+            // GDI+ under Mono takes only the platform's separator.
+            hudTemplate = new Bitmap(GetDataFilePath("artwork\\hud.png").Replace('\\', Path.DirectorySeparatorChar));
             
             //Load points file
             hudPointTex = TextureLoader.FromFile(display, GetDataFilePath("artwork\\hud_point.png"));

@@ -24,6 +24,20 @@ namespace PunkMan.Game
 			get { return direction; }
 			set { direction = value; }			
 		}
+		public ParticleSystem(Device dev, int count, Vector3 position, Vector3 direction)
+		{
+			this.dev = dev;
+			this.position = position;
+			this.direction = direction;
+			particle = new Particle[count];
+			randomek = new Random();
+			blitka = TextureLoader.FromFile(dev, Game.GetDataFilePath("artwork\\particle.png"));
+			vb = new VertexBuffer(typeof(CustomVertex.PositionNormalTextured), 4, dev, Usage.WriteOnly,
+				CustomVertex.PositionNormalTextured.Format, Pool.Default);
+			vb.Created += new EventHandler(this.OnDeviceReset);
+			OnDeviceReset(vb, null);
+		}
+
 		/// <summary>
 		/// Refills the shared quad each time the buffer is recreated, since its contents are lost
 		/// on device reset.

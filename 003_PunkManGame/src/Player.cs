@@ -110,10 +110,10 @@ namespace PunkMan.Game {
 
     protected override void Update() {
       MapCell mc = map[mapPosition];
-      if (mc.Entity == MapCell.EntityType.Alco || 
-          mc.Entity == MapCell.EntityType.Amphetamin) 
+      if (mc.Entity == MapCell.EntityType.Rum || 
+          mc.Entity == MapCell.EntityType.Absinth) 
         OnItemPicked?.Invoke(this, mapPosition.X, mapPosition.Y);
-      if (mc.Entity == MapCell.EntityType.Exit && !map.HasItem()) owner.EndLevel();
+      if (mc.Entity == MapCell.EntityType.End && !map.HasItem()) owner.EndLevel();
 
       // A detoxTime of -1 means no timer is running.
       if (detoxTime>0 && detoxTime < Game.Time()) {
@@ -150,20 +150,20 @@ namespace PunkMan.Game {
 
       // While a detox timer runs, intake stays put but score and sound still count.
       if (detoxTime <= 0) {
-        // Amphetamin adds 10 and other items 40; for example, three 40 items give 40, 80, 120, and
+        // Absinth adds 10 and other items 40; for example, three 40 items give 40, 80, 120, and
         // 120 reaches the threshold of 100.
-        c2h5oh += (item == MapCell.EntityType.Amphetamin) ? 10 : 40;
+        c2h5oh += (item == MapCell.EntityType.Absinth) ? 10 : 40;
         if (Delirium)  detoxTime = Game.Time() + 10;
         blitkomet = new ParticleSystem(dev, 1000, position, direction);
       }
 
 
  
-      score += (item == MapCell.EntityType.Amphetamin) ? 10 : 40;
-      owner.SFXPlay((item == MapCell.EntityType.Amphetamin) ? SoundFX.SFX.CollectItem : SoundFX.SFX.Plast);
+      score += (item == MapCell.EntityType.Absinth) ? 10 : 40;
+      owner.SFXPlay((item == MapCell.EntityType.Absinth) ? SoundFX.SFX.Absinth : SoundFX.SFX.Rum);
 
       // Clearing the cell stops the next Update from picking it up again.
-      map.Data[x, y].Entity = MapCell.EntityType.Nothing;
+      map.Data[x, y].Entity = MapCell.EntityType.None;
     }
 
     public void PlayerKillMonster() => score += 150;
