@@ -82,6 +82,9 @@ namespace PunkMan.Game
         public Game(bool fps)
         {
             this.fps = fps;
+            // The level stops while the window is not active.
+            Deactivate += delegate { Pause(); };
+            Activated += delegate { UnPause(); };
             // Behind and above the player; farther off in delirium.
             camDistanceNormal = new Vector3(0, 10, -8);
             camDistanceDelirium = new Vector3(0, 16, -14);
@@ -248,10 +251,9 @@ namespace PunkMan.Game
             camLastTime = Time();
             Vector3 target = punker.Position;
             display.Transform.View = Matrix.LookAtLH(camPos, target, new Vector3(0,1,0));
-            // Width / Height is integer division done before the float conversion. For 800x600 the
-            // aspect is 1, not 1.33. The ternary only guards against division by zero when the
-            // window is minimised.
-            float aspect = Width / (Height > 0 ? Height : 1);
+            // Divided as floats, so 800x600 gives 1.33. The ternary only guards against division by
+            // zero when the window is minimised.
+            float aspect = (float)Width / (Height > 0 ? Height : 1);
             // The near plane is 1 and the far plane is 100, so geometry beyond 100 units from the
             // camera is clipped.
             display.Transform.Projection = Matrix.PerspectiveFovLH((float)Math.PI/4, aspect, 1, 100);
@@ -499,14 +501,13 @@ namespace PunkMan.Game
         private float FPS()
         {
             int curTime = Environment.TickCount;
-            // The FPS value is recomputed only every 5 seconds. The formula gives milliseconds per
-            // frame, not frames per second: 250 frames in 5000 ms gives 20.
+            // The FPS value is recomputed only every 5 seconds, in frames per second: 250 frames in
+            // 5000 ms gives 50.
             if(__lastFpsTime + 5000 < curTime)
             {
-                // __frames cannot be 0 here when FPS is called every frame. On the very first
-                // call, however, __lastFpsTime is 0, so the first sample covers the whole
-                // TickCount since boot.
-                __lastFps = (float)(curTime - __lastFpsTime)/__frames;
+                // On the very first call __lastFpsTime is 0 and no frame is counted yet, so the
+                // first sample gives 0.
+                __lastFps = __frames*1000f/(curTime - __lastFpsTime);
                 __lastFpsTime = curTime;
                 __frames = 0;
             }
@@ -932,6 +933,7 @@ namespace PunkMan.Game
                     }
                     game.topscore = new TopScore(game, game.display, game.keyboard);
                     game.Show();
+                    game.PlayLevel(map, GetDataFilePath("models\\krocpunk.x"));
                 }
             }
             catch(Exception e)

@@ -195,7 +195,7 @@ namespace PunkMan.Game
 				TopScoreItem item = (TopScoreItem)items[n];
 				font.DrawText(null, 
 					(n + 1) + ": " + item.Name, 
-					new Rectangle(10, 20 * owner.Height / 600 + p * 20 + 20, 100, 100), 
+					new Rectangle(10, 20 * owner.Height / 600 + p * 20, 100, 100), 
 					DrawTextFormat.Left, 
 					System.Drawing.Color.LightGreen);
 
