@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Runtime.ExceptionServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -25,22 +25,23 @@ namespace PunkMan.Tests
 			thread.Start();
 		}
 
+		/// <summary>
+		/// Starts the work on the UI thread and gives its result, or its exception, when done.
+		/// </summary>
+		public static Task<T> StartOnUiThread<T>(Func<T> func)
+		{
+			TaskCompletionSource<T> done = new TaskCompletionSource<T>();
+			work.Add(() =>
+			{
+				try { done.SetResult(func()); }
+				catch(Exception e) { done.SetException(e); }
+			});
+			return done.Task;
+		}
+
 		public static T OnUiThread<T>(Func<T> func)
 		{
-			T result = default(T);
-			ExceptionDispatchInfo error = null;
-			using(ManualResetEventSlim done = new ManualResetEventSlim())
-			{
-				work.Add(() =>
-				{
-					try { result = func(); }
-					catch(Exception e) { error = ExceptionDispatchInfo.Capture(e); }
-					done.Set();
-				});
-				done.Wait();
-			}
-			error?.Throw();
-			return result;
+			return StartOnUiThread(func).GetAwaiter().GetResult();
 		}
 
 		public static void OnUiThread(Action action)
