@@ -24,6 +24,7 @@ namespace PunkMan.Game
 			get { return direction; }
 			set { direction = value; }			
 		}
+
 		public ParticleSystem(Device dev, int count, Vector3 position, Vector3 direction)
 		{
 			this.dev = dev;
