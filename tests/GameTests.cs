@@ -127,7 +127,11 @@ namespace PunkMan.Tests
 			Array texts = new object[0];
 			// The game may be drawing meanwhile: a copy taken mid-frame is left for the next look.
 			if(device != null)
-				try { texts = (Array)Field(device, "texts").GetType().GetMethod("ToArray").Invoke(Field(device, "texts"), null); }
+				try
+				{
+					object list = Field(device, "texts");
+					texts = (Array)list.GetType().GetMethod("ToArray").Invoke(list, null);
+				}
 				catch(TargetInvocationException) {}
 			return texts.Cast<object>().Select(t => ((string)Field(t, "Text"), (Rectangle)Field(t, "Rect"), (Color)Field(t, "Color")))
 				.Where(t => t.Item1 != null).ToList();

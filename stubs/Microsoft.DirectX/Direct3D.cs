@@ -163,11 +163,13 @@ namespace Microsoft.DirectX.Direct3D
 					g.Clear(clearColor);
 					foreach(DrawnText t in texts)
 					{
-						StringFormat sf = new StringFormat();
-						sf.Alignment = (t.Format & DrawTextFormat.Center) != 0 ? StringAlignment.Center :
-							(t.Format & DrawTextFormat.Right) != 0 ? StringAlignment.Far : StringAlignment.Near;
+						using(StringFormat sf = new StringFormat())
 						using(Brush brush = new SolidBrush(t.Color))
+						{
+							sf.Alignment = (t.Format & DrawTextFormat.Center) != 0 ? StringAlignment.Center :
+								(t.Format & DrawTextFormat.Right) != 0 ? StringAlignment.Far : StringAlignment.Near;
 							g.DrawString(t.Text, t.Font, brush, t.Rect, sf);
+						}
 					}
 				}
 				using(Graphics wg = window.CreateGraphics())
