@@ -36,9 +36,6 @@ namespace PunkMan.Tests
 					editor.Close();
 				}
 			});
-			// The editor leaves texture.list open until its reader is finalized.
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 			Directory.Delete(dir, true);
 		}
 
@@ -126,8 +123,6 @@ namespace PunkMan.Tests
 		public void StartWithoutTexturesTellsAndCloses()
 		{
 			string list = Path.Combine(Application.StartupPath, "..", "..", "..", "..", "data", "textures", "texture.list");
-			GC.Collect();
-			GC.WaitForPendingFinalizers();
 			using(new FileStream(list, FileMode.Open, FileAccess.Read, FileShare.None))
 			{
 				bool told = false;

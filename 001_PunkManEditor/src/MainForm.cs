@@ -409,11 +409,11 @@ namespace PunkMan.Editor
 		{
 			textureList.Images.Clear();
 
-			StreamReader textureListFile = new StreamReader(new FileStream(path + @"\texture.list", FileMode.Open));
 			int i = 0;
 
 			Size size = new Size(gridWidth, gridHeight);
 
+			using(StreamReader textureListFile = new StreamReader(new FileStream(path + @"\texture.list", FileMode.Open)))
 			while(textureListFile.Peek() > 0)
 			{
 				// Missing files are skipped without incrementing i, so ListView item numbers,
@@ -616,6 +616,7 @@ namespace PunkMan.Editor
 			}
 
 			graphics.Dispose();
+			font.Dispose();
 		}
 
 		/// <summary>
@@ -682,13 +683,15 @@ namespace PunkMan.Editor
 			if(openFileDialog.ShowDialog() != DialogResult.OK)
 				return;
 
-			fileName = openFileDialog.FileName;
+			// The map is read into a new one, so a file with a format error leaves the current map
+			// and its file name as they were.
+			Map loaded = new Map(1, 1);
 
 			try
 			{
 				// Only Map.FormatException is handled here. Other exceptions propagate to the
 				// caller.
-				map.LoadXML(fileName);
+				loaded.LoadXML(openFileDialog.FileName);
 			}
 			catch(Map.FormatException e)
 			{
@@ -696,6 +699,8 @@ namespace PunkMan.Editor
 				return;
 			}
 
+			map = loaded;
+			fileName = openFileDialog.FileName;
 			modified = false;
 		}
 
