@@ -147,24 +147,23 @@ namespace PunkMan.Shared
 		/// </summary>
 		public void Load(String fileName)
 		{
-			BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open));
-
-			dataWidth = br.ReadInt32();
-			dataHeight = br.ReadInt32();
-
-			data = new MapCell[dataWidth, dataHeight];
-			for(int x = 0; x < dataWidth; x++)
+			using(BinaryReader br = new BinaryReader(new FileStream(fileName, FileMode.Open)))
 			{
-				for(int y = 0; y < dataHeight; y++)
+				dataWidth = br.ReadInt32();
+				dataHeight = br.ReadInt32();
+
+				data = new MapCell[dataWidth, dataHeight];
+				for(int x = 0; x < dataWidth; x++)
 				{
-					data[x, y] = new MapCell();
-					data[x, y].Walkable = br.ReadBoolean();
-					data[x, y].Index = br.ReadInt32();
-					data[x, y].Entity = (MapCell.EntityType)br.ReadInt32();
+					for(int y = 0; y < dataHeight; y++)
+					{
+						data[x, y] = new MapCell();
+						data[x, y].Walkable = br.ReadBoolean();
+						data[x, y].Index = br.ReadInt32();
+						data[x, y].Entity = (MapCell.EntityType)br.ReadInt32();
+					}
 				}
 			}
-
-			br.Close();
 		}
 
 		public class FormatException : System.ApplicationException

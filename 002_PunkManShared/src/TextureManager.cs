@@ -16,11 +16,11 @@ namespace PunkMan.Shared
 		{
 			this.dev = dev;
 
-			StreamReader sr = new StreamReader(new FileStream(path + "\\texture.list", FileMode.Open));
 			ArrayList list = new ArrayList();
 
 			// Missing files are skipped, so a texture's index is its position among existing
 			// files, not its line number in the list.
+			using(StreamReader sr = new StreamReader(new FileStream(path + "\\texture.list", FileMode.Open)))
 			while(sr.Peek() > 0)
 			{
 				String fileName = path + "\\" + sr.ReadLine();
@@ -29,7 +29,6 @@ namespace PunkMan.Shared
 
 				list.Add(TextureLoader.FromFile(dev, fileName));
 			}
-			sr.Close();
 
 			textureList = new Texture[list.Count];
 			for(int i = 0; i < list.Count; i++)
