@@ -245,6 +245,22 @@ namespace PunkMan.Tests
 		}
 
 		[Fact]
+		public void AnEmptyScoreFileGivesTheDefaultTable()
+		{
+			File.WriteAllBytes(hallOfFame, new byte[0]);
+			Game game = NewGame(false);
+			Task run = Start(() => { game.Run(); return 0; });
+			Assert.True(WaitFor(() => Active(game) == "New Game"));
+			Choose(game, "Down", "TOP score");
+			Hold("Return", 150);
+			Assert.True(WaitFor(() => Drawn(game).Any(t => t.Text == "1: PnK")));
+			Hold("Escape", 150);
+			Assert.True(WaitFor(() => Active(game) == "TOP score"));
+			Hold("Escape", 150);
+			Assert.True(run.Wait(5000));
+		}
+
+		[Fact]
 		public void LevelsArePlayedInTurn()
 		{
 			Level("a.xml", "#####", "#SRE#", "#####");
@@ -321,6 +337,8 @@ namespace PunkMan.Tests
 				player.Render();
 				Assert.Equal(120, player.C2H5OH);
 				Assert.True(Played(game, SoundFX.SFX.Blinker));
+				// The sparks are drawn from their own quad.
+				Assert.Same(Field(Field(player, "blitkomet"), "vb"), Field(dev, "streamSource"));
 
 				player.MapPosition = new Point(5, 1);
 				entities.RenderMonsters();
@@ -349,6 +367,16 @@ namespace PunkMan.Tests
 			OnUiThread(() => typeof(Form).GetMethod("OnActivated", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(game, new object[] { EventArgs.Empty }));
 			Assert.False(Game.paused);
 			Assert.True(Game.Time() - before < 0.3f);
+		}
+
+		[Fact]
+		public void AnEffectPlaysThoughTheFirstOneFailedToLoad()
+		{
+			Game game;
+			using(new FileStream(Game.GetDataFilePath("sfx\\rum.wav"), FileMode.Open, FileAccess.Read, FileShare.None))
+				game = NewGame(false);
+			OnUiThread(() => game.SFXPlay(SoundFX.SFX.Absinth));
+			Assert.True(Played(game, SoundFX.SFX.Absinth));
 		}
 
 		class ShownJukebox : Jukebox

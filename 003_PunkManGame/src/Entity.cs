@@ -100,6 +100,11 @@ namespace PunkMan.Game {
 
 			Device d = (Device)sender;
 			ExtendedMaterial[] ext_mat;
+			// The model of the last load is released before the new one replaces it.
+			if(model != null) model.Dispose();
+			if(textureList != null)
+				foreach(Texture t in textureList)
+					if(t != null) t.Dispose();
 			//テクスチャ取得
 			model = Mesh.FromFile(fileName, MeshFlags.Managed, d, out ext_mat);
 			textureList = new Texture[ext_mat.Length];

@@ -62,6 +62,15 @@ namespace PunkMan.Game {
 			}
 		}
 		/// <summary>
+		/// 前回読み込んだモデルを解放します。
+		/// </summary>
+		private void DisposeModel(Mesh mesh, Texture[] tex){
+			if(mesh != null) mesh.Dispose();
+			if(tex == null) return;
+			foreach(Texture t in tex)
+				if(t != null) t.Dispose();
+		}
+		/// <summary>
 		/// モンスターが破棄された場合、モデルを再構築します。
 		/// </summary>
 		/// <param name="sender"></param>
@@ -88,6 +97,9 @@ namespace PunkMan.Game {
 		/// <param name="sender"></param>
 		/// <param name="args"></param>
 		private void OnResetDeviceBottles(object sender, EventArgs args){
+			// The old bottles are released; RenderBottles reads only these fields.
+			DisposeModel(rumMesh, rumTexture);
+			DisposeModel(absinthMesh, absinthTexture);
 			//rumモデルをLoadし
 			LoadModel(rumFileName, out rumMesh, out rumMaterial, out rumTexture);
 			//absinthモデルをLoad
@@ -110,6 +122,8 @@ namespace PunkMan.Game {
 		/// <param name="sender"></param>
 		/// <param name="args"></param>
 		private void OnResetDeviceEndMark(object sender, EventArgs args){
+			DisposeModel(markMesh, markTexture);
+			DisposeModel(markMesh2, markTexture2);
 			LoadModel(markFileName, out markMesh, out markMaterial, out markTexture);
 			// Both marker models are kept loaded so RenderEndMark can switch between them each
 			// frame without loading anything.
@@ -301,12 +315,11 @@ namespace PunkMan.Game {
 
 			//マテリアル数だけループを回してテクスチャを設定し、描画します。
 			for (int k = 0; k < materials.Length; k++) {
-				// A null texture is not set here, so a subset without one is drawn with whatever
-				// texture was bound last.
-				if (textures[k] != null)
-					dev.SetTexture(0, textures[k]);
+				// A null texture is set too, so a subset without one is drawn untextured.
+				dev.SetTexture(0, textures[k]);
 				mesh.DrawSubset(k);
 			}
+			dev.Transform.World = worldback;
 		}
 		#endregion
 		

@@ -823,8 +823,9 @@ namespace PunkMan.Game
                 if(retType != LevelEndType.PlayerWin) break;
             }
 
-            // punker is created by PlayLevel, so an empty level folder leaves it null here.
-            return punker.Score;
+            // punker is created by PlayLevel, so an empty level folder leaves it null here and
+            // scores 0.
+            return punker == null ? 0 : punker.Score;
         }
         #endregion
 
@@ -929,6 +930,7 @@ namespace PunkMan.Game
                     if(!game.Init())
                     {
                         MessageBox.Show("Initialization failed");
+                        LogFile.Close();
                         return;
                     }
                     game.topscore = new TopScore(game, game.display, game.keyboard);
@@ -1001,9 +1003,8 @@ namespace PunkMan.Game
                 // songs reuse the same object through Open.
                 playback = new Microsoft.DirectX.AudioVideoPlayback.Audio ((string)playlist[itemNo]);
                 playback.Ending += new EventHandler(OnEnding);
+                playback.Volume = volume;
             }
-            // On the first creation the stored volume is not applied, so the first song plays at
-            // the default volume.
             playback.Play();
         }
 

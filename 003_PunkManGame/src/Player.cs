@@ -43,6 +43,7 @@ namespace PunkMan.Game {
       #endregion
 
       dev.SetTexture(0, tex);
+      dev.SetStreamSource(0, vb, 0);
 
       dev.DrawPrimitives(PrimitiveType.TriangleStrip, 0, 2);
 

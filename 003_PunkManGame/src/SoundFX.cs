@@ -42,8 +42,14 @@ namespace PunkMan.Game
 
 		public int Volume
 		{
-			// Reads slot 0 only, so the Rum sound must have loaded for this getter to work.
-			get { return fxs[0].Volume; }
+			// The setter gives every loaded slot the same volume, so the first loaded one is read.
+			get
+			{
+				for(int i = 0; i < fxs.Length; i++)
+					if (fxs[i] != null)
+						return fxs[i].Volume;
+				return 0;
+			}
 			set
 			{
 				for(int i = 0; i < fxs.Length; i++)

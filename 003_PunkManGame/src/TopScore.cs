@@ -76,15 +76,19 @@ namespace PunkMan.Game
 			items.Clear();
 			try
 			{
-				BinaryReader reader = new BinaryReader(new FileStream(fileName, FileMode.Open));
 				// Reading is capped at 250 entries and stops at end of stream.
+				using (BinaryReader reader = new BinaryReader(new FileStream(fileName, FileMode.Open)))
 				for (int i = 0; i < 250 && reader.BaseStream.Position < reader.BaseStream.Length; i++)
 				{
 					TopScoreItem item = new TopScoreItem();
 					item.Load(reader);
 					items.Add(item);
 				}
-				reader.Close();
+				// An empty file gives the defaults too, so the table is never empty.
+				if (items.Count == 0)
+				{
+					New();
+				}
 			}
 			catch (IOException)
 			{
@@ -97,13 +101,12 @@ namespace PunkMan.Game
 		{
 			try
 			{
-				BinaryWriter writer = new BinaryWriter(new FileStream(fileName, FileMode.Create));
+				using (BinaryWriter writer = new BinaryWriter(new FileStream(fileName, FileMode.Create)))
 				for (int i = 0; i < items.Count; i++)
 				{
 					TopScoreItem item = (TopScoreItem)items[i];
 					item.Store(writer);
 				}
-				writer.Close();
 			}
 			catch(IOException)
 			{}

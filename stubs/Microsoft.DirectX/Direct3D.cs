@@ -1,5 +1,5 @@
 // Stand-in for Managed DirectX (Microsoft.DirectX.Direct3D): no 3D is drawn. A Device keeps the
-// window it was made for; Clear, Font.DrawText and Present show the clear colour and the texts on
+// window it was made for and the vertex buffer last set as its stream source; Clear, Font.DrawText and Present show the clear colour and the texts on
 // it through System.Drawing. Meshes, textures and primitives draw nothing.
 using System;
 using System.Collections.Generic;
@@ -99,6 +99,7 @@ namespace Microsoft.DirectX.Direct3D
 		readonly Control window;
 		Color clearColor = Color.Black;
 		readonly List<DrawnText> texts = new List<DrawnText>();
+		VertexBuffer streamSource;
 
 		struct DrawnText
 		{
@@ -134,7 +135,7 @@ namespace Microsoft.DirectX.Direct3D
 
 		public void BeginScene() {}
 		public void EndScene() {}
-		public void SetStreamSource(int stream, VertexBuffer buffer, int offset) {}
+		public void SetStreamSource(int stream, VertexBuffer buffer, int offset) { streamSource = buffer; }
 		public void DrawPrimitives(PrimitiveType type, int startVertex, int count) {}
 		public void SetTexture(int stage, Texture texture) {}
 
@@ -231,9 +232,11 @@ namespace Microsoft.DirectX.Direct3D
 		public void Unlock() {}
 	}
 
-	public class Texture
+	public class Texture : IDisposable
 	{
 		internal Texture() {}
+
+		public void Dispose() {}
 	}
 
 	public static class TextureLoader
@@ -248,7 +251,7 @@ namespace Microsoft.DirectX.Direct3D
 		}
 	}
 
-	public class Mesh
+	public class Mesh : IDisposable
 	{
 		Mesh() {}
 
@@ -265,5 +268,6 @@ namespace Microsoft.DirectX.Direct3D
 		}
 
 		public void DrawSubset(int subset) {}
+		public void Dispose() {}
 	}
 }
