@@ -87,6 +87,15 @@ namespace PunkMan.Game {
 		#endregion
 		#region デバイスの再作成対応処理
 		/// <summary>
+		/// 前回読み込んだモデルを解放します。
+		/// </summary>
+		internal static void DisposeModel(Mesh mesh, Texture[] tex){
+			if(mesh != null) mesh.Dispose();
+			if(tex == null) return;
+			foreach(Texture t in tex)
+				if(t != null) t.Dispose();
+		}
+		/// <summary>
 		/// デバイスが再作成されたときに再度モデルを再構築します。
 		/// </summary>
 		/// <param name="sender">イベントを発生させたオブジェクト。</param>
@@ -101,10 +110,7 @@ namespace PunkMan.Game {
 			Device d = (Device)sender;
 			ExtendedMaterial[] ext_mat;
 			// The model of the last load is released before the new one replaces it.
-			if(model != null) model.Dispose();
-			if(textureList != null)
-				foreach(Texture t in textureList)
-					if(t != null) t.Dispose();
+			DisposeModel(model, textureList);
 			//テクスチャ取得
 			model = Mesh.FromFile(fileName, MeshFlags.Managed, d, out ext_mat);
 			textureList = new Texture[ext_mat.Length];

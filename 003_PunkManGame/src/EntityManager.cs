@@ -62,15 +62,6 @@ namespace PunkMan.Game {
 			}
 		}
 		/// <summary>
-		/// 前回読み込んだモデルを解放します。
-		/// </summary>
-		private void DisposeModel(Mesh mesh, Texture[] tex){
-			if(mesh != null) mesh.Dispose();
-			if(tex == null) return;
-			foreach(Texture t in tex)
-				if(t != null) t.Dispose();
-		}
-		/// <summary>
 		/// モンスターが破棄された場合、モデルを再構築します。
 		/// </summary>
 		/// <param name="sender"></param>
@@ -98,8 +89,8 @@ namespace PunkMan.Game {
 		/// <param name="args"></param>
 		private void OnResetDeviceBottles(object sender, EventArgs args){
 			// The old bottles are released; RenderBottles reads only these fields.
-			DisposeModel(rumMesh, rumTexture);
-			DisposeModel(absinthMesh, absinthTexture);
+			Entity.DisposeModel(rumMesh, rumTexture);
+			Entity.DisposeModel(absinthMesh, absinthTexture);
 			//rumモデルをLoadし
 			LoadModel(rumFileName, out rumMesh, out rumMaterial, out rumTexture);
 			//absinthモデルをLoad
@@ -122,8 +113,8 @@ namespace PunkMan.Game {
 		/// <param name="sender"></param>
 		/// <param name="args"></param>
 		private void OnResetDeviceEndMark(object sender, EventArgs args){
-			DisposeModel(markMesh, markTexture);
-			DisposeModel(markMesh2, markTexture2);
+			Entity.DisposeModel(markMesh, markTexture);
+			Entity.DisposeModel(markMesh2, markTexture2);
 			LoadModel(markFileName, out markMesh, out markMaterial, out markTexture);
 			// Both marker models are kept loaded so RenderEndMark can switch between them each
 			// frame without loading anything.
