@@ -45,10 +45,10 @@ namespace PunkMan.Shared
 
 			// Texture colour is multiplied by the vertex diffuse (lighting) colour; alpha comes
 			// from the texture only.
-			dev.TextureState.Stage0.ColorOperation = TextureOperation.Modulate;
-			dev.TextureState.Stage0.ColorArgument1 = TextureArgument.TextureColor;
-			dev.TextureState.Stage0.ColorArgument2 = TextureArgument.Diffuse;
-			dev.TextureState.Stage0.AlphaOperation = TextureOperation.SelectArg1;
+			dev.TextureState[0].ColorOperation = TextureOperation.Modulate;
+			dev.TextureState[0].ColorArgument1 = TextureArgument.TextureColor;
+			dev.TextureState[0].ColorArgument2 = TextureArgument.Diffuse;
+			dev.TextureState[0].AlphaOperation = TextureOperation.SelectArg1;
 		}
 
 		public Texture[] TextureList

@@ -75,7 +75,6 @@ namespace Microsoft.DirectX.Direct3D
 	{
 		readonly TextureStage[] stages = { new TextureStage(), new TextureStage() };
 		public TextureStage this[int stage] { get { return stages[stage]; } }
-		public TextureStage Stage0 { get { return stages[0]; } }
 	}
 
 	public class SamplerStage
