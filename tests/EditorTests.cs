@@ -140,7 +140,7 @@ namespace PunkMan.Tests
 			OnUiThread(() =>
 			{
 				ClickCell(1, 1);
-				Answering(() => Menu("menuItem2"), Reply(DialogResult.No), NewSize(5, 7));
+				Answering(() => Menu("newMenuItem"), Reply(DialogResult.No), NewSize(5, 7));
 				Assert.Equal(5, Map.DataWidth);
 				Assert.Equal(7, Map.DataHeight);
 				Assert.Equal(new Size(160, 224), MapBitmap.Size);
@@ -150,7 +150,7 @@ namespace PunkMan.Tests
 
 				// Saving first fails on the unwalkable start, so no new map is made.
 				ClickCell(1, 1);
-				Answering(() => Menu("menuItem2"), Reply(DialogResult.Yes), Reply(DialogResult.OK));
+				Answering(() => Menu("newMenuItem"), Reply(DialogResult.Yes), Reply(DialogResult.OK));
 				Assert.Equal(5, Map.DataWidth);
 			});
 		}
@@ -165,7 +165,7 @@ namespace PunkMan.Tests
 				string path = Path.Combine(dir, "level.xml");
 				saved.SaveXML(path);
 				((OpenFileDialog)Get("openFileDialog")).FileName = path;
-				Answering(() => Menu("menuItem4"), Press("Open"));
+				Answering(() => Menu("openMenuItem"), Press("Open"));
 				Assert.Equal(12, Map.DataWidth);
 				Assert.Equal(new Size(384, 192), MapBitmap.Size);
 				Assert.Equal(Brick.ToArgb(), Pixel(11 * 32 + 16, 5 * 32 + 16).ToArgb());
@@ -173,7 +173,7 @@ namespace PunkMan.Tests
 				string wrong = Path.Combine(dir, "wrong.xml");
 				File.WriteAllText(wrong, "<level/>");
 				((OpenFileDialog)Get("openFileDialog")).FileName = wrong;
-				Answering(() => Menu("menuItem4"), Press("Open"), Reply(DialogResult.OK));
+				Answering(() => Menu("openMenuItem"), Press("Open"), Reply(DialogResult.OK));
 				Assert.Equal(12, Map.DataWidth);
 			});
 		}
@@ -251,12 +251,12 @@ namespace PunkMan.Tests
 			{
 				string path = Path.Combine(dir, "saved.xml");
 				((SaveFileDialog)Get("saveFileDialog")).FileName = path;
-				Answering(() => Menu("menuItem5"), Reply(DialogResult.OK));
+				Answering(() => Menu("saveMenuItem"), Reply(DialogResult.OK));
 				Assert.False(File.Exists(path));
 
 				MakeWalkable();
 				Map.Data[4, 4].Entity = MapCell.EntityType.Rum;
-				Answering(() => Menu("menuItem5"), Press("Save"));
+				Answering(() => Menu("saveMenuItem"), Press("Save"));
 				Map loaded = new Map(1, 1);
 				loaded.LoadXML(path);
 				Assert.Equal(MapCell.EntityType.Rum, loaded.Data[4, 4].Entity);
@@ -264,13 +264,13 @@ namespace PunkMan.Tests
 
 				// Save goes on writing to the same file; Save as asks again.
 				Map.Data[4, 4].Entity = MapCell.EntityType.Absinth;
-				Answering(() => Menu("menuItem5"));
+				Answering(() => Menu("saveMenuItem"));
 				loaded.LoadXML(path);
 				Assert.Equal(MapCell.EntityType.Absinth, loaded.Data[4, 4].Entity);
 
 				string other = Path.Combine(dir, "other.xml");
 				((SaveFileDialog)Get("saveFileDialog")).FileName = other;
-				Answering(() => Menu("menuItem6"), Press("Save"));
+				Answering(() => Menu("saveAsMenuItem"), Press("Save"));
 				Assert.True(File.Exists(other));
 			});
 		}
@@ -302,17 +302,17 @@ namespace PunkMan.Tests
 			{
 				Map.Data[1, 1].Walkable = true;
 				Map.Data[1, 1].Entity = MapCell.EntityType.Monster;
-				Menu("menuItem10");
-				Menu("menuItem10");
+				Menu("showWalkableMenuItem");
+				Menu("showWalkableMenuItem");
 				Assert.Equal(Color.OrangeRed.ToArgb(), Pixel(32 + 28, 32 + 28).ToArgb());
-				Menu("menuItem10");
+				Menu("showWalkableMenuItem");
 				Assert.Equal(Wall.ToArgb(), Pixel(32 + 28, 32 + 28).ToArgb());
 
 				int Entity() => Enumerable.Range(0, 32 * 32).Count(i => Pixel(32 + i % 32, 32 + i / 32).ToArgb() == Color.Pink.ToArgb());
 				Assert.NotEqual(0, Entity());
-				Menu("menuItem11");
+				Menu("showEntitiesMenuItem");
 				Assert.Equal(0, Entity());
-				Menu("menuItem11");
+				Menu("showEntitiesMenuItem");
 				Assert.NotEqual(0, Entity());
 			});
 		}
@@ -323,12 +323,12 @@ namespace PunkMan.Tests
 			OnUiThread(() =>
 			{
 				ClickCell(1, 1);
-				Answering(() => Menu("menuItem8"), Reply(DialogResult.Cancel));
+				Answering(() => Menu("exitMenuItem"), Reply(DialogResult.Cancel));
 				Assert.False(editor.IsDisposed);
 				// Yes with a map that cannot be saved keeps the editor open.
-				Answering(() => Menu("menuItem8"), Reply(DialogResult.Yes), Reply(DialogResult.OK));
+				Answering(() => Menu("exitMenuItem"), Reply(DialogResult.Yes), Reply(DialogResult.OK));
 				Assert.False(editor.IsDisposed);
-				Answering(() => Menu("menuItem8"), Reply(DialogResult.No));
+				Answering(() => Menu("exitMenuItem"), Reply(DialogResult.No));
 				Assert.True(editor.IsDisposed);
 			});
 		}

@@ -10,14 +10,14 @@ namespace PunkMan.Editor
 	public class MainForm : System.Windows.Forms.Form
 	{
 		private System.Windows.Forms.MainMenu mainMenu;
-		private System.Windows.Forms.MenuItem menuItem1;
-		private System.Windows.Forms.MenuItem menuItem2;
-		private System.Windows.Forms.MenuItem menuItem3;
-		private System.Windows.Forms.MenuItem menuItem4;
-		private System.Windows.Forms.MenuItem menuItem5;
-		private System.Windows.Forms.MenuItem menuItem6;
-		private System.Windows.Forms.MenuItem menuItem7;
-		private System.Windows.Forms.MenuItem menuItem8;
+		private System.Windows.Forms.MenuItem fileMenuItem;
+		private System.Windows.Forms.MenuItem newMenuItem;
+		private System.Windows.Forms.MenuItem separatorMenuItem1;
+		private System.Windows.Forms.MenuItem openMenuItem;
+		private System.Windows.Forms.MenuItem saveMenuItem;
+		private System.Windows.Forms.MenuItem saveAsMenuItem;
+		private System.Windows.Forms.MenuItem separatorMenuItem2;
+		private System.Windows.Forms.MenuItem exitMenuItem;
 		private System.Windows.Forms.ImageList toolBarImageList;
 		private System.Windows.Forms.ToolBar toolBar;
 		private System.Windows.Forms.GroupBox entityGroupBox;
@@ -34,9 +34,9 @@ namespace PunkMan.Editor
 		private System.Windows.Forms.ToolBarButton tbbWalkable;
 		private System.Windows.Forms.ToolBarButton tbbSeparator1;
 		private System.ComponentModel.IContainer components;
-		private System.Windows.Forms.MenuItem menuItem9;
-		private System.Windows.Forms.MenuItem menuItem10;
-		private System.Windows.Forms.MenuItem menuItem11;
+		private System.Windows.Forms.MenuItem viewMenuItem;
+		private System.Windows.Forms.MenuItem showWalkableMenuItem;
+		private System.Windows.Forms.MenuItem showEntitiesMenuItem;
 
 		private enum EditorMode { Texture, Entity };
 		
@@ -94,14 +94,14 @@ namespace PunkMan.Editor
 			this.components = new System.ComponentModel.Container();
 			System.Resources.ResourceManager resources = new System.Resources.ResourceManager(typeof(MainForm));
 			this.mainMenu = new System.Windows.Forms.MainMenu();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
-			this.menuItem4 = new System.Windows.Forms.MenuItem();
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
-			this.menuItem5 = new System.Windows.Forms.MenuItem();
-			this.menuItem6 = new System.Windows.Forms.MenuItem();
-			this.menuItem7 = new System.Windows.Forms.MenuItem();
-			this.menuItem8 = new System.Windows.Forms.MenuItem();
+			this.fileMenuItem = new System.Windows.Forms.MenuItem();
+			this.newMenuItem = new System.Windows.Forms.MenuItem();
+			this.openMenuItem = new System.Windows.Forms.MenuItem();
+			this.separatorMenuItem1 = new System.Windows.Forms.MenuItem();
+			this.saveMenuItem = new System.Windows.Forms.MenuItem();
+			this.saveAsMenuItem = new System.Windows.Forms.MenuItem();
+			this.separatorMenuItem2 = new System.Windows.Forms.MenuItem();
+			this.exitMenuItem = new System.Windows.Forms.MenuItem();
 			this.toolBar = new System.Windows.Forms.ToolBar();
 			this.tbbTextureMode = new System.Windows.Forms.ToolBarButton();
 			this.tbbEntityMode = new System.Windows.Forms.ToolBarButton();
@@ -117,9 +117,9 @@ namespace PunkMan.Editor
 			this.saveFileDialog = new System.Windows.Forms.SaveFileDialog();
 			this.mapArea = new System.Windows.Forms.Panel();
 			this.mapBox = new System.Windows.Forms.PictureBox();
-			this.menuItem9 = new System.Windows.Forms.MenuItem();
-			this.menuItem10 = new System.Windows.Forms.MenuItem();
-			this.menuItem11 = new System.Windows.Forms.MenuItem();
+			this.viewMenuItem = new System.Windows.Forms.MenuItem();
+			this.showWalkableMenuItem = new System.Windows.Forms.MenuItem();
+			this.showEntitiesMenuItem = new System.Windows.Forms.MenuItem();
 			this.toolPanel.SuspendLayout();
 			this.entityGroupBox.SuspendLayout();
 			this.mapArea.SuspendLayout();
@@ -128,66 +128,66 @@ namespace PunkMan.Editor
 			// mainMenu
 			// 
 			this.mainMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					 this.menuItem1,
-																					 this.menuItem9});
+																					 this.fileMenuItem,
+																					 this.viewMenuItem});
 			// 
-			// menuItem1
+			// fileMenuItem
 			// 
-			this.menuItem1.Index = 0;
-			this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.menuItem2,
-																					  this.menuItem4,
-																					  this.menuItem3,
-																					  this.menuItem5,
-																					  this.menuItem6,
-																					  this.menuItem7,
-																					  this.menuItem8});
-			this.menuItem1.Text = "&File";
+			this.fileMenuItem.Index = 0;
+			this.fileMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.newMenuItem,
+																					  this.openMenuItem,
+																					  this.separatorMenuItem1,
+																					  this.saveMenuItem,
+																					  this.saveAsMenuItem,
+																					  this.separatorMenuItem2,
+																					  this.exitMenuItem});
+			this.fileMenuItem.Text = "&File";
 			// 
-			// menuItem2
+			// newMenuItem
 			// 
-			this.menuItem2.Index = 0;
-			this.menuItem2.Shortcut = System.Windows.Forms.Shortcut.CtrlN;
-			this.menuItem2.Text = "&New...";
-			this.menuItem2.Click += new System.EventHandler(this.menuItem2_Click);
+			this.newMenuItem.Index = 0;
+			this.newMenuItem.Shortcut = System.Windows.Forms.Shortcut.CtrlN;
+			this.newMenuItem.Text = "&New...";
+			this.newMenuItem.Click += new System.EventHandler(this.newMenuItem_Click);
 			// 
-			// menuItem4
+			// openMenuItem
 			// 
-			this.menuItem4.Index = 1;
-			this.menuItem4.Shortcut = System.Windows.Forms.Shortcut.CtrlO;
-			this.menuItem4.Text = "&Open...";
-			this.menuItem4.Click += new System.EventHandler(this.menuItem4_Click);
+			this.openMenuItem.Index = 1;
+			this.openMenuItem.Shortcut = System.Windows.Forms.Shortcut.CtrlO;
+			this.openMenuItem.Text = "&Open...";
+			this.openMenuItem.Click += new System.EventHandler(this.openMenuItem_Click);
 			// 
-			// menuItem3
+			// separatorMenuItem1
 			// 
-			this.menuItem3.Index = 2;
-			this.menuItem3.Text = "-";
+			this.separatorMenuItem1.Index = 2;
+			this.separatorMenuItem1.Text = "-";
 			// 
-			// menuItem5
+			// saveMenuItem
 			// 
-			this.menuItem5.Index = 3;
-			this.menuItem5.Shortcut = System.Windows.Forms.Shortcut.CtrlS;
-			this.menuItem5.Text = "&Save";
-			this.menuItem5.Click += new System.EventHandler(this.menuItem5_Click);
+			this.saveMenuItem.Index = 3;
+			this.saveMenuItem.Shortcut = System.Windows.Forms.Shortcut.CtrlS;
+			this.saveMenuItem.Text = "&Save";
+			this.saveMenuItem.Click += new System.EventHandler(this.saveMenuItem_Click);
 			// 
-			// menuItem6
+			// saveAsMenuItem
 			// 
-			this.menuItem6.Index = 4;
-			this.menuItem6.Shortcut = System.Windows.Forms.Shortcut.CtrlShiftS;
-			this.menuItem6.Text = "Save &as...";
-			this.menuItem6.Click += new System.EventHandler(this.menuItem6_Click);
+			this.saveAsMenuItem.Index = 4;
+			this.saveAsMenuItem.Shortcut = System.Windows.Forms.Shortcut.CtrlShiftS;
+			this.saveAsMenuItem.Text = "Save &as...";
+			this.saveAsMenuItem.Click += new System.EventHandler(this.saveAsMenuItem_Click);
 			// 
-			// menuItem7
+			// separatorMenuItem2
 			// 
-			this.menuItem7.Index = 5;
-			this.menuItem7.Text = "-";
+			this.separatorMenuItem2.Index = 5;
+			this.separatorMenuItem2.Text = "-";
 			// 
-			// menuItem8
+			// exitMenuItem
 			// 
-			this.menuItem8.Index = 6;
-			this.menuItem8.Shortcut = System.Windows.Forms.Shortcut.CtrlQ;
-			this.menuItem8.Text = "E&xit";
-			this.menuItem8.Click += new System.EventHandler(this.menuItem8_Click);
+			this.exitMenuItem.Index = 6;
+			this.exitMenuItem.Shortcut = System.Windows.Forms.Shortcut.CtrlQ;
+			this.exitMenuItem.Text = "E&xit";
+			this.exitMenuItem.Click += new System.EventHandler(this.exitMenuItem_Click);
 			// 
 			// toolBar
 			// 
@@ -324,27 +324,27 @@ namespace PunkMan.Editor
 			this.mapBox.TabStop = false;
 			this.mapBox.MouseDown += new System.Windows.Forms.MouseEventHandler(this.mapBox_MouseDown);
 			// 
-			// menuItem9
+			// viewMenuItem
 			// 
-			this.menuItem9.Index = 1;
-			this.menuItem9.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-                                                                                      this.menuItem10,
-                                                                                      this.menuItem11});
-			this.menuItem9.Text = "&View";
+			this.viewMenuItem.Index = 1;
+			this.viewMenuItem.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+                                                                                      this.showWalkableMenuItem,
+                                                                                      this.showEntitiesMenuItem});
+			this.viewMenuItem.Text = "&View";
 			// 
-			// menuItem10
+			// showWalkableMenuItem
 			// 
-			this.menuItem10.Checked = true;
-			this.menuItem10.Index = 0;
-			this.menuItem10.Text = "Show &walkable mark";
-			this.menuItem10.Click += new System.EventHandler(this.menuItem10_Click);
+			this.showWalkableMenuItem.Checked = true;
+			this.showWalkableMenuItem.Index = 0;
+			this.showWalkableMenuItem.Text = "Show &walkable mark";
+			this.showWalkableMenuItem.Click += new System.EventHandler(this.showWalkableMenuItem_Click);
 			// 
-			// menuItem11
+			// showEntitiesMenuItem
 			// 
-			this.menuItem11.Checked = true;
-			this.menuItem11.Index = 1;
-			this.menuItem11.Text = "Show &entities";
-			this.menuItem11.Click += new System.EventHandler(this.menuItem11_Click);
+			this.showEntitiesMenuItem.Checked = true;
+			this.showEntitiesMenuItem.Index = 1;
+			this.showEntitiesMenuItem.Text = "Show &entities";
+			this.showEntitiesMenuItem.Click += new System.EventHandler(this.showEntitiesMenuItem_Click);
 			// 
 			// MainForm
 			// 
@@ -754,7 +754,7 @@ namespace PunkMan.Editor
 			return true;
 		}
 
-		private void menuItem2_Click(object sender, System.EventArgs e)
+		private void newMenuItem_Click(object sender, System.EventArgs e)
 		{
 			// Answering No discards the changes. A failed or cancelled save stops the new map from
 			// being created.
@@ -768,7 +768,7 @@ namespace PunkMan.Editor
 			mapBox.Invalidate();
 		}
 
-		private void menuItem4_Click(object sender, System.EventArgs e)
+		private void openMenuItem_Click(object sender, System.EventArgs e)
 		{
 			// Answering No discards the changes. A failed or cancelled save stops the open.
 			if(modified && (MessageBox.Show(this, "Map was modified without saving. Do you want save changes?", "Question", 
@@ -781,9 +781,9 @@ namespace PunkMan.Editor
 			mapBox.Invalidate();
 		}
 
-		private void menuItem5_Click(object sender, System.EventArgs e) => SaveMap();
-		private void menuItem6_Click(object sender, System.EventArgs e) => SaveAsMap();
-		private void menuItem8_Click(object sender, System.EventArgs e) => Close();
+		private void saveMenuItem_Click(object sender, System.EventArgs e) => SaveMap();
+		private void saveAsMenuItem_Click(object sender, System.EventArgs e) => SaveAsMap();
+		private void exitMenuItem_Click(object sender, System.EventArgs e) => Close();
 
 		private void MainForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
@@ -808,19 +808,19 @@ namespace PunkMan.Editor
 		/// <summary>
 		/// Visibility flags are baked into the bitmap, so the whole map is redrawn after toggling.
 		/// </summary>
-		private void menuItem10_Click(object sender, System.EventArgs e)
+		private void showWalkableMenuItem_Click(object sender, System.EventArgs e)
 		{
-			menuItem10.Checked = !menuItem10.Checked;
-			visSpace = menuItem10.Checked;
+			showWalkableMenuItem.Checked = !showWalkableMenuItem.Checked;
+			visSpace = showWalkableMenuItem.Checked;
 
 			RedrawMapBitmap();
 			mapBox.Invalidate();
 		}
 
-		private void menuItem11_Click(object sender, System.EventArgs e)
+		private void showEntitiesMenuItem_Click(object sender, System.EventArgs e)
 		{
-			menuItem11.Checked = !menuItem11.Checked;
-			visEntities = menuItem11.Checked;
+			showEntitiesMenuItem.Checked = !showEntitiesMenuItem.Checked;
+			visEntities = showEntitiesMenuItem.Checked;
 
 			RedrawMapBitmap();
 			mapBox.Invalidate();
