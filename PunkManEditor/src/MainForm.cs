@@ -45,7 +45,7 @@ namespace PunkMan.Editor
 		
 		private MapCell.EntityType selectedEntity = MapCell.EntityType.None;
 		private bool settingWalkable = false;
-		private bool visSpace = true;
+		private bool visWalkable = true;
 		private bool visEntities = true;
 
 		private Bitmap[] smallTextureList;
@@ -65,8 +65,7 @@ namespace PunkMan.Editor
 			newFileDialog = new NewForm();
 
 			// Matches the 10 by 10 map created at field initialization.
-			Size s = new Size(10 * gridWidth, 10 * gridHeight);
-			mapBox.Size = s;
+			mapBox.Size = new Size(10 * gridWidth, 10 * gridHeight);
 		}
 
 		/// <summary>
@@ -426,8 +425,7 @@ namespace PunkMan.Editor
 				Bitmap bmp = new Bitmap(tex.Replace('\\', Path.DirectorySeparatorChar), false);
 				textureList.Images.Add(bmp);
 
-				string no = i.ToString();
-				ListViewItem item = new ListViewItem(no, i);
+				ListViewItem item = new ListViewItem(i.ToString(), i);
 				textureView.Items.Add(item);
 				i++;
 			}
@@ -584,7 +582,7 @@ namespace PunkMan.Editor
 			graphics.DrawLine(Pens.Black, dx, dy + gridHeight - 1, dx + gridWidth, dy + gridHeight - 1); 
 
 			// draw walkable mark
-			if(visSpace && map.Data[x, y].Walkable)
+			if(visWalkable && map.Data[x, y].Walkable)
 			{
 				graphics.DrawLine(Pens.OrangeRed, dx, dy, dx + gridWidth , dy + gridHeight);
 				graphics.DrawLine(Pens.OrangeRed, dx + gridWidth, dy, dx, dy + gridHeight);
@@ -811,7 +809,7 @@ namespace PunkMan.Editor
 		private void showWalkableMenuItem_Click(object sender, System.EventArgs e)
 		{
 			showWalkableMenuItem.Checked = !showWalkableMenuItem.Checked;
-			visSpace = showWalkableMenuItem.Checked;
+			visWalkable = showWalkableMenuItem.Checked;
 
 			RedrawMapBitmap();
 			mapBox.Invalidate();
