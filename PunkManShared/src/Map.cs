@@ -187,7 +187,7 @@ namespace PunkMan.Shared
 
 		public void LoadXML(String fileName)
 		{
-			int x, y, width, height;
+			int x, y;
 
 			XmlDocument xmlDoc = new XmlDocument();
 			// Disables external entity and DTD resolution while parsing map files.
@@ -280,14 +280,9 @@ namespace PunkMan.Shared
 
 							x = GetAttrInt(inner, "x");
 							y = GetAttrInt(inner, "y");
-							// width and height are reused here to hold the texture index and
-							// walkable flag, not dimensions.
-							width = GetAttrInt(inner, "texture");
-							height = GetAttrInt(inner, "walkable");
-
-							data[x, y].Index = width;
+							data[x, y].Index = GetAttrInt(inner, "texture");
 							// Any non-zero value counts as walkable, e.g. 2 reads as true.
-							data[x, y].Walkable = (height == 0 ? false : true);
+							data[x, y].Walkable = GetAttrInt(inner, "walkable") != 0;
 						}
 						break;
 				}
@@ -675,8 +670,7 @@ namespace PunkMan.Shared
 
 		public bool HasItem()
 		{
-			int n = PickableItemCount();
-			return (n > 0);
+			return PickableItemCount() > 0;
 		}
 
 		public uint MonsterCount()
