@@ -531,18 +531,18 @@ namespace PunkMan.Shared
 					// where it faces a walkable neighbour or the map edge, so hidden walls between
 					// blocks are skipped.
 					if(data[x, y].Walkable)
-						RenderCell(0, x, y);
+						RenderCell((int)BoxSide.Bottom, x, y);
 					else
 					{
-						RenderCell(5, x, y);
-						if(x <= 0) RenderCell(4, x, y);
-						else if(data[x-1, y].Walkable) RenderCell(4, x, y);
-						if(y <= 0) RenderCell(1, x, y);
-						else if(data[x, y-1].Walkable) RenderCell(1, x, y);
-						if(x >= dataWidth-1) RenderCell(2, x, y);
-						else if(data[x+1, y].Walkable) RenderCell(2, x, y);
-						if(y >= dataHeight-1) RenderCell(3, x, y);
-						else if(data[x, y+1].Walkable) RenderCell(3, x, y);
+						RenderCell((int)BoxSide.Top, x, y);
+						if(x <= 0) RenderCell((int)BoxSide.Left, x, y);
+						else if(data[x-1, y].Walkable) RenderCell((int)BoxSide.Left, x, y);
+						if(y <= 0) RenderCell((int)BoxSide.Front, x, y);
+						else if(data[x, y-1].Walkable) RenderCell((int)BoxSide.Front, x, y);
+						if(x >= dataWidth-1) RenderCell((int)BoxSide.Right, x, y);
+						else if(data[x+1, y].Walkable) RenderCell((int)BoxSide.Right, x, y);
+						if(y >= dataHeight-1) RenderCell((int)BoxSide.Back, x, y);
+						else if(data[x, y+1].Walkable) RenderCell((int)BoxSide.Back, x, y);
 					}
 				}
 		}
