@@ -392,7 +392,7 @@ namespace PunkMan.Tests
 			foreach(string name in new[] { "a.wav", "b.wav", "c.wav" })
 				File.WriteAllText(Path.Combine(music, name), "");
 			ShownJukebox jukebox = new ShownJukebox();
-			jukebox.PlaylistFromDirector(music);
+			jukebox.PlaylistFromDirectory(music);
 			jukebox.Play();
 			Assert.True(jukebox.Playing);
 			jukebox.Prev();

@@ -95,7 +95,7 @@ namespace PunkMan.Game
             sfx = new SoundFX(this, GetDataFilePath("sfx"),
                 new string[] { "rum.wav", "absinth.wav", "killed.wav", "killing.wav", "blinker.wav" });
             jukebox = new Jukebox();
-            jukebox.PlaylistFromDirector(GetDataFilePath("music"));
+            jukebox.PlaylistFromDirectory(GetDataFilePath("music"));
             jukebox.Play();
         }
 
@@ -266,9 +266,9 @@ namespace PunkMan.Game
             //Set up a material. The material here just has the diffuse and ambient
             //colors set to white. Note that only one material can be used at a time.
             Material mtrl = new Material();
-            Color linghtColor = Color.White;
-            mtrl.Diffuse = linghtColor;
-            mtrl.Ambient = linghtColor;
+            Color lightColor = Color.White;
+            mtrl.Diffuse = lightColor;
+            mtrl.Ambient = lightColor;
             display.Material = mtrl;
 
             //Set up a white, directional light pointing down.
@@ -418,7 +418,7 @@ namespace PunkMan.Game
         Texture hudPointTex;
         Texture hudLiveTex;
         Font HudFont;
-        Texture hudTexx; 
+        Texture hudTex; 
         
        private void InitHUD()
        {
@@ -431,7 +431,7 @@ namespace PunkMan.Game
             OnCreateHUDVertexBuffer(vbHUD, null); 
 
             //Load hud final file
-            hudTexx = TextureLoader.FromFile(display, GetDataFilePath("artwork\\hud.png"));
+            hudTex = TextureLoader.FromFile(display, GetDataFilePath("artwork\\hud.png"));
 
             //Load HUD template file
             // GDI+ under Mono takes only the platform's separator.
@@ -525,7 +525,7 @@ namespace PunkMan.Game
             Matrix mat = Matrix.Scaling(Width, Height, 1);
             mat.Multiply( Matrix.Translation(-((float)Width)/2, -((float)Height)/2, 0) );
             display.Transform.World = mat;
-            display.SetTexture(0, hudTexx);
+            display.SetTexture(0, hudTex);
             display.TextureState[0].ColorOperation = TextureOperation.Modulate;
             display.TextureState[0].ColorArgument1 = TextureArgument.TextureColor;
             display.TextureState[0].ColorArgument2 = TextureArgument.Diffuse;
@@ -1048,7 +1048,7 @@ namespace PunkMan.Game
         /// Initialize playlist with files contained in dir.
         /// </summary>
         /// <param name="dir"></param>
-        public void PlaylistFromDirector(string dir)
+        public void PlaylistFromDirectory(string dir)
         {
             DirectoryInfo dirInfo = new DirectoryInfo(dir);
             // Every file in the folder is added, whatever its type. The order is whatever GetFiles
