@@ -245,8 +245,7 @@ namespace PunkMan.Game
                 // quarter of the remaining distance.
                 float dt = Time() - camLastTime;
                 if(dt > 1) dt = 1;
-                Vector3 lerp = Vector3.Lerp(camPos, newCamPos, dt);
-                camPos = lerp;
+                camPos = Vector3.Lerp(camPos, newCamPos, dt);
             }
             camLastTime = Time();
             Vector3 target = punker.Position;
@@ -573,7 +572,7 @@ namespace PunkMan.Game
             //Draw Lives
             mat = Matrix.Scaling(64, 64, 1);
             display.SetTexture(0, hudLiveTex);
-            for(int i = 0; i < (int)punker.Lives; i++)
+            for(int i = 0; i < punker.Lives; i++)
             {
                 Matrix tm = mat;
                 // (-Width)/2 is integer division, so for odd widths the position is off by up to
