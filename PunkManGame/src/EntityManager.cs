@@ -99,11 +99,11 @@ namespace PunkMan.Game {
 		/// <summary>
 		/// マーカーを作成します。
 		/// </summary>
-		/// <param name="fileName">最後のトリガー。</param>
-		/// <param name="fileName2">最後に出現するイベントトリガー。</param>
-		private void CreateEndMark(string fileName, string fileName2){
-			markFileName = fileName;
-			markFileName2 = fileName2;
+		/// <param name="incompleteFileName">最後のトリガー。</param>
+		/// <param name="completeFileName">最後に出現するイベントトリガー。</param>
+		private void CreateEndMark(string incompleteFileName, string completeFileName){
+			incompleteMarkFileName = incompleteFileName;
+			completeMarkFileName = completeFileName;
 			dev.DeviceReset += new EventHandler(OnResetDeviceEndMark);
 			OnResetDeviceEndMark(dev, null);
 		}
@@ -113,12 +113,12 @@ namespace PunkMan.Game {
 		/// <param name="sender"></param>
 		/// <param name="args"></param>
 		private void OnResetDeviceEndMark(object sender, EventArgs args){
-			Entity.DisposeModel(markMesh, markTexture);
-			Entity.DisposeModel(markMesh2, markTexture2);
-			LoadModel(markFileName, out markMesh, out markMaterial, out markTexture);
+			Entity.DisposeModel(incompleteMarkMesh, incompleteMarkTexture);
+			Entity.DisposeModel(completeMarkMesh, completeMarkTexture);
+			LoadModel(incompleteMarkFileName, out incompleteMarkMesh, out incompleteMarkMaterial, out incompleteMarkTexture);
 			// Both marker models are kept loaded so RenderEndMark can switch between them each
 			// frame without loading anything.
-			LoadModel(markFileName2, out markMesh2, out markMaterial2, out markTexture2);
+			LoadModel(completeMarkFileName, out completeMarkMesh, out completeMarkMaterial, out completeMarkTexture);
 		}
 		#region イベント受取
 		/// <summary>
@@ -298,11 +298,12 @@ namespace PunkMan.Game {
 		public void RenderEndMark() {
 			Matrix worldback = dev.Transform.World;
 			this.dev.Transform.World = Matrix.Translation(endMarkPosition);
-			// While any item remains, markMesh is drawn; once none are left, markMesh2 is drawn.
-			bool status = map.HasItem();
-			Mesh mesh = status ? markMesh : markMesh2;
-			Material[] materials = status ? markMaterial : markMaterial2;
-			Texture[] textures = status ? markTexture : markTexture2;
+			// While any item remains, incompleteMarkMesh is drawn; once none are left,
+			// completeMarkMesh is drawn.
+			bool itemsLeft = map.HasItem();
+			Mesh mesh = itemsLeft ? incompleteMarkMesh : completeMarkMesh;
+			Material[] materials = itemsLeft ? incompleteMarkMaterial : completeMarkMaterial;
+			Texture[] textures = itemsLeft ? incompleteMarkTexture : completeMarkTexture;
 
 			//マテリアル数だけループを回してテクスチャを設定し、描画します。
 			for (int k = 0; k < materials.Length; k++) {
@@ -341,15 +342,15 @@ namespace PunkMan.Game {
 		private Texture[] absinthTexture;
 		private string absinthFileName;
 		//以下、移動可マーカーデータ
-		private Mesh markMesh;
-		private Material[] markMaterial;
-		private Texture[] markTexture;
-		private string markFileName;
+		private Mesh incompleteMarkMesh;
+		private Material[] incompleteMarkMaterial;
+		private Texture[] incompleteMarkTexture;
+		private string incompleteMarkFileName;
 		//以下、移動不可マーカーデータ
-		private Mesh markMesh2;
-		private Material[] markMaterial2;
-		private Texture[] markTexture2;
-		private string markFileName2;
+		private Mesh completeMarkMesh;
+		private Material[] completeMarkMaterial;
+		private Texture[] completeMarkTexture;
+		private string completeMarkFileName;
 		//イベントトリガーポジション
 		private Vector3 endMarkPosition;
 	}
