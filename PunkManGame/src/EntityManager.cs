@@ -135,10 +135,10 @@ namespace PunkMan.Game {
 				((Monster)sender).Killed = true;
 				Game.LogFile.WriteLine("Monster killed");
 			
-				owner.SFXPlay(global::PunkMan.Game.SoundFX.SFX.Killing);
+				owner.SFXPlay(SoundFX.SFX.Killing);
 				player.PlayerKillMonster();
 			}else{
-				owner.SFXPlay(global::PunkMan.Game.SoundFX.SFX.Killed);
+				owner.SFXPlay(SoundFX.SFX.Killed);
 				//デリリウム状態じゃない場合はゲームオーバーへ遷移させます。
 				owner.PlayerDeath();
 			}
@@ -247,9 +247,9 @@ namespace PunkMan.Game {
 		public void RenderMonsters() {
 			// Slots stay null when fewer Monster cells are found than MonsterCount, so null is
 			// skipped.
-			foreach (Monster j in monsters) {
-				if(j != null)
-					j.Render();
+			foreach (Monster monster in monsters) {
+				if(monster != null)
+					monster.Render();
 			}
 		}
 		//アイテム
