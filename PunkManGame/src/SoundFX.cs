@@ -22,10 +22,10 @@ namespace PunkMan.Game
 		{
 			dev = new Microsoft.DirectX.DirectSound.Device();
 			dev.SetCooperativeLevel(owner, Microsoft.DirectX.DirectSound.CooperativeLevel.Priority);
-			fxs = new Microsoft.DirectX.DirectSound.SecondaryBuffer[5];
+			fxs = new Microsoft.DirectX.DirectSound.SecondaryBuffer[(int)SFX.None];
 			// Exactly five buffers are loaded, one for each SFX value before None, so sfxFiles
 			// needs at least five entries in enum order.
-			for (int i = 0; i < 5; i++)
+			for (int i = 0; i < (int)SFX.None; i++)
 			{
 				try
 				{
