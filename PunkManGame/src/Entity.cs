@@ -5,9 +5,6 @@ using Microsoft.DirectX;
 using Microsoft.DirectX.Direct3D;
 using System.IO;
 using Microsoft.DirectX.AudioVideoPlayback;
-using StringReader = System.IO.StringReader;
-using Format = Microsoft.DirectX.Direct3D.Format;
-using Buffer = System.Array;
 
 namespace PunkMan.Game {
 	/// <summary>
@@ -174,7 +171,7 @@ namespace PunkMan.Game {
 			if (lastTime > 0) {
 				// Example: 0.05 seconds at speed 6 moves the figure 0.3 units along direction this
 				// frame.
-				float dt = (float)Math.Abs(Game.Time() - lastTime);
+				float dt = Math.Abs(Game.Time() - lastTime);
 				Vector3 dx = direction;
 				dx.Multiply(dt * speed);
 				position.Add(dx);

@@ -72,9 +72,9 @@ namespace PunkMan.Game
 			// component is never negative.
 			float nx = (randomek.Next(4) % 2 == 0) ? (1) : (-1);
 			float ny = (randomek.Next(4) % 2 == 0) ? (1) : (-1);
-			float dirx = (float)randomek.Next(100) * 0.01f * nx;
-			float diry = (float)randomek.Next(100) * 0.01f;
-			float dirz = (float)randomek.Next(100) * 0.01f * ny;
+			float dirx = randomek.Next(100) * 0.01f * nx;
+			float diry = randomek.Next(100) * 0.01f;
+			float dirz = randomek.Next(100) * 0.01f * ny;
 			Vector3 newDirection = new Vector3(dirx, diry, dirz);
 			newDirection.Normalize();
 			// The normalized random offset is added to the emitter position, so each spark starts
@@ -84,8 +84,8 @@ namespace PunkMan.Game
 			Vector3 vecdir = direction;
 			vecdir.Normalize();
 
-			float rotationSpeed = (float)randomek.Next(100) * 0.005f;
-			return new Particle(dev, vb, blitka, newDirection, vecdir, (float)randomek.Next(100) * 0.1f, rotationSpeed);
+			float lifeTime = randomek.Next(100) * 0.005f;
+			return new Particle(dev, vb, blitka, newDirection, vecdir, randomek.Next(100) * 0.1f, lifeTime);
 		}
 
 		public void Render()
