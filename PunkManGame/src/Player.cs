@@ -73,10 +73,10 @@ namespace PunkMan.Game {
       set { map = value; }
     }
     protected int c2h5oh = 0;
-    protected readonly int __delirium = 100;
+    protected readonly int deliriumThreshold = 100;
     public int C2H5OH => c2h5oh;
     public bool delirium = false;
-    public bool Delirium => c2h5oh >= __delirium;
+    public bool Delirium => c2h5oh >= deliriumThreshold;
     protected int score = 0;
     public int Score {
       get { return score; }
